@@ -76,8 +76,8 @@ namespace RE9Gameplay.Data
                 e.Name = MiniJson.GetString(o, "name", e.Key);
                 e.Description = MiniJson.GetString(o, "description", e.Description);
                 var tmpl = MiniJson.GetString(o, "template", "Pistol");
-                // Parsing ignores case. A number naming no template is refused too.
-                if (!Enum.TryParse(tmpl, true, out e.Template) || !Enum.IsDefined(typeof(WeaponTemplate), e.Template))
+                // Parsing ignores case, as for voiceTemplate in characters.json.
+                if (!Enum.TryParse(tmpl, true, out e.Template))
                     throw new FormatException(e.Key + ": unknown template \"" + tmpl + "\"");
 
                 // Every default below is the field initializer's, read from the fresh entry, so

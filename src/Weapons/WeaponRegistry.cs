@@ -28,8 +28,8 @@ namespace RE9Gameplay.Weapons
                 try
                 {
                     WeaponDefinition def = Build(e, pluginDir, dataFile);
-                    GameApi.RegisterWeapon(module, def);
                     Registered.Add(e);
+                    GameApi.RegisterWeapon(module, def);
                     Plugin.Log.LogInfo("Registered " + e.ItemId + " (" + e.Name + ", "
                                        + e.Template + " behaviour)");
                 }
@@ -132,7 +132,7 @@ namespace RE9Gameplay.Weapons
             // NaN becomes the minimum, so a NaN spread becomes 0. The 1e-6 tolerance keeps float
             // rounding from logging.
             float c = float.IsNaN(v) ? min : UnityEngine.Mathf.Clamp(v, min, max);
-            if (Math.Abs(c - v) > 1e-6f) Plugin.Log.LogWarning(e.Key + ": " + what + " " + v + " clamped to " + c);
+            if (float.IsNaN(v) || Math.Abs(c - v) > 1e-6f) Plugin.Log.LogWarning(e.Key + ": " + what + " " + v + " clamped to " + c);
             return c;
         }
 

@@ -64,9 +64,9 @@ namespace RE4Company
             (12, 2, new Vector3(-0.04f, 1.44f, 0f)), (13, 12, new Vector3(-0.18f, 1.44f, 0f)), (14, 13, new Vector3(-0.20f, 1.16f, 0f)),
             (15, 14, new Vector3(-0.21f, 1.03f, 0f)), (16, 15, new Vector3(-0.22f, 0.90f, 0f)),
             (18, 0, new Vector3(0.10f, 0.95f, 0f)), (19, 18, new Vector3(0.10f, 0.52f, 0f)), (20, 19, new Vector3(0.10f, 0.08f, 0f)),
-            (21, 20, new Vector3(0.10f, 0.02f, 0.12f)),
+            (21, 20, new Vector3(0.10f, 0.045f, 0.12f)),
             (22, 0, new Vector3(-0.10f, 0.95f, 0f)), (23, 22, new Vector3(-0.10f, 0.52f, 0f)), (24, 23, new Vector3(-0.10f, 0.08f, 0f)),
-            (25, 24, new Vector3(-0.10f, 0.02f, 0.12f)),
+            (25, 24, new Vector3(-0.10f, 0.045f, 0.12f)),
         };
 
         public static GameObject Character(PlayableCharacter character)
@@ -94,7 +94,7 @@ namespace RE4Company
                 bool trunk = id <= 4;
                 body.Box(Skeleton[byId[parent]].At, at, trunk ? 0.24f : 0.09f, byId[parent]);
             }
-            body.Box(Skeleton[byId[4]].At, Skeleton[byId[4]].At + new Vector3(0f, 0.16f, 0f), 0.18f, byId[4]);
+            body.Box(Skeleton[byId[4]].At, Skeleton[byId[4]].At + new Vector3(0f, 0.10f, 0f), 0.18f, byId[4]);
             body.Skin(root.transform, "re4_body", bones, bones[0]);
 
             // Hands: one small box per hand, skinned to that hand only.

@@ -51,18 +51,14 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public bool loop { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
 
         public void Play() { isPlaying = clip != null && isActiveAndEnabled; }
-        public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { isPlaying = c != null && isActiveAndEnabled; }
     }
 }

@@ -34,11 +34,6 @@ namespace UnityEngine
                 return;
             FrameLoop.pending.Add((obj, Time.time + Mathf.Max(t, 0f)));
         }
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!(obj is null))
-                obj.DestroyNow();
-        }
 
         internal virtual void DestroyNow()
         {
@@ -51,7 +46,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] types)
         {
@@ -68,7 +62,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy
@@ -126,7 +119,6 @@ namespace UnityEngine
             return null;
         }
         public T[] GetComponents<T>() { var list = new List<T>(); Collect(list, false, false); return list.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(results, false, false); }
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -139,7 +131,6 @@ namespace UnityEngine
             Collect(list, true, includeInactive);
             return list.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, true, includeInactive); }
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -183,15 +174,12 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public override string name { get { return gameObject?.name ?? ""; } set { if (gameObject != null) gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
-        public void GetComponents<T>(List<T> results) { gameObject.GetComponents(results); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { gameObject.GetComponentsInChildren(includeInactive, results); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return gameObject.GetComponentInParent<T>(includeInactive); }
 
         internal override void DestroyNow()
@@ -240,15 +228,12 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine(message); }
         public static void LogError(object message) { Console.Error.WriteLine(message); }
         public static void LogException(Exception e) { Console.Error.WriteLine(e); }
     }

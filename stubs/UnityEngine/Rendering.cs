@@ -40,12 +40,9 @@ namespace UnityEngine
         public BoneWeight[] boneWeights { get { return Copy(weights); } set { weights = Copy(value); } }
         public Matrix4x4[] bindposes { get { return Copy(poses); } set { poses = Copy(value); } }
         public Vector2[] uv { get { return Copy(uvs[0]); } set { uvs[0] = Copy(value); } }
-        public Vector2[] uv2 { get { return Copy(uvs[1]); } set { uvs[1] = Copy(value); } }
 
         public void SetVertices(List<Vector3> v) { verts = v.ToArray(); }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
         public void SetNormals(List<Vector3> n) { norms = n.ToArray(); }
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(norms); }
         public void SetUVs(int channel, List<Vector2> u) { uvs[channel] = u.ToArray(); }
         public void GetUVs(int channel, List<Vector2> u) { u.Clear(); if (uvs[channel] != null) u.AddRange(uvs[channel]); }
 
@@ -177,7 +174,6 @@ namespace UnityEngine
         internal readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy && !forceRenderingOff;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool forceRenderingOff { get; set; }
 
@@ -206,11 +202,6 @@ namespace UnityEngine
                 return (Material[])mats.Clone();
             }
             set { sharedMaterials = value; instanced = true; }
-        }
-        public Material material
-        {
-            get { Material[] m = materials; return m.Length > 0 ? m[0] : null; }
-            set { sharedMaterial = value; instanced = true; }
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
@@ -363,7 +354,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public bool isEmpty => values.Count == 0;
         public void Clear() { values.Clear(); }
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -398,15 +388,12 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public string[] shaderKeywords { get { return new List<string>(keywords).ToArray(); } set { keywords.Clear(); keywords.UnionWith(value); } }
 
         public bool HasProperty(string name) { return props.values.ContainsKey(name); }
         public void SetColor(string name, Color value) { props.SetColor(name, value); }
         public Color GetColor(string name) { return props.GetColor(name); }
         public void SetFloat(string name, float value) { props.SetFloat(name, value); }
         public float GetFloat(string name) { return props.GetFloat(name); }
-        public void SetInt(string name, int value) { props.SetFloat(name, value); }
-        public int GetInt(string name) { return (int)props.GetFloat(name); }
         public void SetTexture(string name, Texture value) { props.SetTexture(name, value); }
         public Texture GetTexture(string name) { return props.GetTexture(name); }
         public void EnableKeyword(string k) { keywords.Add(k); }
@@ -416,10 +403,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public struct LayerMask
@@ -427,9 +410,6 @@ namespace UnityEngine
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
 
         public int value;
-        public static implicit operator int(LayerMask m) { return m.value; }
-        public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static string LayerToName(int layer) { return layer >= 0 && layer < names.Length ? names[layer] : ""; }
-        public static int NameToLayer(string name) { return name == "" ? -1 : Array.IndexOf(names, name); }
     }
 }

@@ -59,11 +59,6 @@ namespace UnityEngine
                 throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             Readable();
@@ -102,7 +97,7 @@ namespace UnityEngine
                 for (int x = 0; x < w; x++, src += 4)
                     tex.pixels[y * w + x] = new Color32(img.Data[src], img.Data[src + 1], img.Data[src + 2], img.Data[src + 3]);
             }
-            tex.format = png ? TextureFormat.RGBA32 : TextureFormat.RGB24;
+            tex.format = png ? TextureFormat.ARGB32 : TextureFormat.RGB24;
             tex.isReadable = !markNonReadable;
             return true;
         }

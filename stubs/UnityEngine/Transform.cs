@@ -37,16 +37,6 @@ namespace UnityEngine
             get { return parentTransform == null ? localRotation : parentTransform.rotation * localRotation; }
             set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-        public Vector3 localEulerAngles
-        {
-            get { return localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
         public Vector3 lossyScale => ScaleIn(localToWorldMatrix, rotation);
 
         // the diagonal of inverse(rotation) * (the matrix's rotation-and-scale part), as the engine takes it
@@ -55,21 +45,9 @@ namespace UnityEngine
             return new Vector3(Vector3.Dot(r * Vector3.right, m.GetColumn(0)), Vector3.Dot(r * Vector3.up, m.GetColumn(1)), Vector3.Dot(r * Vector3.forward, m.GetColumn(2)));
         }
 
-        public Vector3 forward
-        {
-            get { return rotation * Vector3.forward; }
-            set { rotation = Quaternion.LookRotation(value); }
-        }
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-            set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        }
-        public Vector3 right
-        {
-            get { return rotation * Vector3.right; }
-            set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -82,7 +60,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
@@ -94,13 +71,6 @@ namespace UnityEngine
             position = p;
             rotation = q;
         }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion q)
-        {
-            localPosition = p;
-            localRotation = q;
-        }
-        public void Rotate(Vector3 euler) { localRotation = localRotation * Quaternion.Euler(euler); }
-        public void LookAt(Vector3 target) { rotation = Quaternion.LookRotation(target - position); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -165,16 +135,13 @@ namespace UnityEngine
         }
 
         public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.children.IndexOf(this); }
-        public void SetSiblingIndex(int index)
+        public void SetAsFirstSibling()
         {
             if (parentTransform == null)
                 return;
-            List<Transform> list = parentTransform.children;
-            list.Remove(this);
-            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
+            parentTransform.children.Remove(this);
+            parentTransform.children.Insert(0, this);
         }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         // like the engine, enumerates by index over the live child list
         public IEnumerator GetEnumerator()
@@ -189,29 +156,28 @@ namespace UnityEngine
         internal RectTransform() { }
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
-        // offsets are the corners relative to the anchors: offsetMin = anchoredPosition - sizeDelta * pivot
+        // the corners relative to the anchors, about the default centre pivot: offsetMin = anchoredPosition - sizeDelta / 2
         public Vector2 offsetMin
         {
-            get { return anchoredPosition - Vector2.Scale(sizeDelta, pivot); }
+            get { return anchoredPosition - sizeDelta * 0.5f; }
             set
             {
                 Vector2 d = value - offsetMin;
                 sizeDelta -= d;
-                anchoredPosition += Vector2.Scale(d, Vector2.one - pivot);
+                anchoredPosition += d * 0.5f;
             }
         }
         public Vector2 offsetMax
         {
-            get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); }
+            get { return anchoredPosition + sizeDelta * 0.5f; }
             set
             {
                 Vector2 d = value - offsetMax;
                 sizeDelta += d;
-                anchoredPosition += Vector2.Scale(d, pivot);
+                anchoredPosition += d * 0.5f;
             }
         }
     }

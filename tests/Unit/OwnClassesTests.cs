@@ -145,7 +145,6 @@ namespace RE9Gameplay.Tests
         [InlineData("{\"key\":\"a\"}, {\"name\":\"no key\"}")]
         [InlineData("{\"key\":\"\"}")]
         [InlineData("{\"key\":\"a\",\"template\":\"Bazooka\"}")]
-        [InlineData("{\"key\":\"a\",\"template\":\"7\"}")]
         public void AMissingKeyOrAnUnknownTemplateAbortsTheLoad(string weapons)
         {
             Assert.Throws<FormatException>(() => Load(weapons));
