@@ -19,7 +19,7 @@ public static class HostWorld
         GameApi.IsHost = true;
         GameApi.IsConnected = true;
         GameApi.IsContentCompatible = true;
-        RE4Company.Plugin.AssetPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "RE4Gameplay");
+        RE4Company.Plugin.AssetPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "AddonHost");
 
         Player = new GameObject("Player").AddComponent<PlayerControllerB>();
         Player.actualClientId = ClientId;
@@ -44,7 +44,7 @@ public static class HostWorld
     /// <summary>The mod loader's part: a GameObject carrying the plug-in, so its Awake runs.</summary>
     public static RE9Gameplay.Plugin LoadPlugin()
     {
-        var manager = new GameObject("BepInEx_Manager");
+        var manager = new GameObject("Mod loader");
         return manager.AddComponent<RE9Gameplay.Plugin>();
     }
 

@@ -28,8 +28,8 @@ namespace RE9Gameplay.Weapons
                 try
                 {
                     WeaponDefinition def = Build(e, pluginDir, dataFile);
-                    Registered.Add(e);
                     GameApi.RegisterWeapon(module, def);
+                    Registered.Add(e);
                     Plugin.Log.LogInfo("Registered " + e.ItemId + " (" + e.Name + ", "
                                        + e.Template + " behaviour)");
                 }

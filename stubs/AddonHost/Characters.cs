@@ -1,4 +1,4 @@
-// Stand-in for the add-on host's internals (RE4Gameplay, namespace RE4Company): the playable characters, what each
+// Stand-in for the add-on host's internals (namespace RE4Company): the playable characters, what each
 // player wears, and the builder of an RE4 character (a standing bone_N skeleton with a plain box body and hands).
 using System;
 using System.Collections.Generic;
@@ -54,8 +54,9 @@ namespace RE4Company
 
     public static class Assets
     {
-        // RE4 bone id, parent id (-1: the root) and standing position: feet at y = 0, facing +z, right hand at +x.
-        private static readonly (int Id, int Parent, Vector3 At)[] Skeleton =
+        // RE4 bone id, parent id (-1: the root) and standing position: feet at y = 0, written facing +z with the right
+        // hand at +x, then turned half round: RE4's characters face -z (the plug-in turns its suits 180 degrees onto them).
+        private static readonly (int Id, int Parent, Vector3 At)[] Skeleton = Array.ConvertAll(new (int Id, int Parent, Vector3 At)[]
         {
             (0, -1, new Vector3(0f, 1.00f, 0f)), (1, 0, new Vector3(0f, 1.12f, 0f)), (2, 1, new Vector3(0f, 1.30f, 0f)),
             (3, 2, new Vector3(0f, 1.48f, 0f)), (4, 3, new Vector3(0f, 1.58f, 0f)),
@@ -67,7 +68,7 @@ namespace RE4Company
             (21, 20, new Vector3(0.10f, 0.045f, 0.12f)),
             (22, 0, new Vector3(-0.10f, 0.95f, 0f)), (23, 22, new Vector3(-0.10f, 0.52f, 0f)), (24, 23, new Vector3(-0.10f, 0.08f, 0f)),
             (25, 24, new Vector3(-0.10f, 0.045f, 0.12f)),
-        };
+        }, b => (b.Id, b.Parent, new Vector3(-b.At.x, b.At.y, -b.At.z)));
 
         public static GameObject Character(PlayableCharacter character)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the add-on host's internals (RE4Gameplay, namespace RE4Company): the attache case grid, its cards
+// Stand-in for the add-on host's internals (namespace RE4Company): the attache case grid, its cards
 // and the weapon specs the case's weapon numbers index.
 using System;
 using System.Collections.Generic;

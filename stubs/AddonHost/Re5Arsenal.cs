@@ -1,4 +1,4 @@
-// Stand-in for a second add-on (RE5Gameplay, namespace RE5Arsenal) that listens to the session's packets.
+// Stand-in for a second add-on (namespace RE5Arsenal) that listens to the session's packets.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using RE4Company;

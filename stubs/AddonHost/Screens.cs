@@ -1,4 +1,4 @@
-// Stand-in for the add-on host's internals (RE4Gameplay, namespace RE4Company): the case screen, the 3D case model,
+// Stand-in for the add-on host's internals (namespace RE4Company): the case screen, the 3D case model,
 // the first-person arms, the host plug-in's asset folder and the aim laser's muzzle lookup.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the add-on host's internals (RE4Gameplay, namespace RE4Company): the network session, its packets
+// Stand-in for the add-on host's internals (namespace RE4Company): the network session, its packets
 // and the bridge that maps add-on items to case cards. Replies and sent packets are recorded for the example and tests.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the mod loader (BepInEx): the plug-in base class, its attributes, config entries and log.
+// Stand-in for the mod loader (namespace BepInEx): the plug-in base class, its attributes, config entries and log.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

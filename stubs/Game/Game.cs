@@ -1,4 +1,4 @@
-// Stand-in for the game (Lethal Company): the player controller and the round/network singletons the plug-in reads.
+// Stand-in for the game: the player controller and the round/network singletons the plug-in reads.
 // Each singleton sets Instance when it wakes, as the game's do; the example and tests build them.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
