@@ -20,9 +20,8 @@ namespace RE9Gameplay.Data
         {
             if (text == null) throw new FormatException("JSON text is null");
             var p = new Parser(text);
-            p.SkipSpace();
             // A UTF-8 byte order mark read as text is tolerated at the very start.
-            if (p.Pos == 0 && text.Length > 0 && text[0] == '\uFEFF') { p.Pos = 1; p.SkipSpace(); }
+            if (text.Length > 0 && text[0] == '\uFEFF') p.Pos = 1;
             object value = p.Value(0);
             p.SkipSpace();
             if (p.Pos != text.Length) throw p.Error("unexpected text after the value");

@@ -24,19 +24,14 @@ namespace RE4Company
         private static readonly Dictionary<PlayerControllerB, PlayableCharacter> worn = new Dictionary<PlayerControllerB, PlayableCharacter>();
 
         // Called by GameApi.RegisterCharacter: appended (as a new array) and pointed at the built-in of its template.
-        public static PlayableCharacter AddAddon(CharacterDefinition def)
+        public static void AddAddon(CharacterDefinition def)
         {
-            var c = new PlayableCharacter
+            All = [.. All, new PlayableCharacter
             {
                 Addon = def,
                 Name = def.Name,
                 ReferenceKind = Array.FindIndex(All, b => b.Addon == null && b.Name == def.Template.ToString()),
-            };
-            var all = new PlayableCharacter[All.Length + 1];
-            Array.Copy(All, all, All.Length);
-            all[All.Length] = c;
-            All = all;
-            return c;
+            }];
         }
 
         // What the player wears; Leon until the player picks another.

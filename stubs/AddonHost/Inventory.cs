@@ -26,20 +26,15 @@ namespace RE4Company
         public string Kind => Addon != null ? AddonBridge.Kind(Addon.Id) : Name;
 
         // Called by GameApi.RegisterWeapon: the add-on gun gets a spec at the end of a new All array.
-        public static WeaponSpec AddAddon(WeaponDefinition def)
+        public static void AddAddon(WeaponDefinition def)
         {
-            var spec = new WeaponSpec
+            All = [.. All, new WeaponSpec
             {
                 Name = def.Item.Name,
                 Icon = def.Item.IconPath ?? "addon/" + def.Id.Replace(':', '_'),
                 Addon = def,
                 Capacity = def.Capacity,
-            };
-            var all = new WeaponSpec[All.Length + 1];
-            Array.Copy(All, all, All.Length);
-            all[All.Length] = spec;
-            All = all;
-            return spec;
+            }];
         }
     }
 
@@ -56,16 +51,11 @@ namespace RE4Company
             Count = count;
         }
 
-        // Cells a card of this kind covers, from its catalogue item (1x1 when it has none).
-        public static (int W, int H) Size(string kind)
-        {
-            var item = GameApi.FindItem(AddonBridge.ItemOf(kind));
-            return item != null ? (Math.Max(1, item.Width), Math.Max(1, item.Height)) : (1, 1);
-        }
-
+        // Cells the card covers, from its catalogue item (1x1 when it has none).
         public (int W, int H) Footprint(bool rotated)
         {
-            var (w, h) = Size(Kind);
+            var item = GameApi.FindItem(AddonBridge.ItemOf(Kind));
+            var (w, h) = item != null ? (Math.Max(1, item.Width), Math.Max(1, item.Height)) : (1, 1);
             return rotated ? (h, w) : (w, h);
         }
     }

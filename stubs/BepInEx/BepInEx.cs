@@ -144,7 +144,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error, Warning, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     // Prints "[Level:Source] text" and keeps every line in History for tests.
     public class ManualLogSource
@@ -167,6 +167,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -170,7 +170,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        bool instanced;
         internal readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
@@ -180,28 +179,12 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get { return (Material[])mats.Clone(); }
-            set { mats = value == null ? new Material[0] : (Material[])value.Clone(); instanced = false; }
+            set { mats = value == null ? new Material[0] : (Material[])value.Clone(); }
         }
         public Material sharedMaterial
         {
             get { return mats.Length > 0 ? mats[0] : null; }
-            set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; instanced = false; }
-        }
-        // like the engine, the first read gives this renderer its own copies of the shared materials
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced)
-                {
-                    for (int i = 0; i < mats.Length; i++)
-                        if (mats[i] != null)
-                            mats[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" };
-                    instanced = true;
-                }
-                return (Material[])mats.Clone();
-            }
-            set { sharedMaterials = value; instanced = true; }
+            set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; }
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
@@ -252,8 +235,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public Bounds localBounds { get; set; }
         public bool updateWhenOffscreen { get; set; }
-
-        public void BakeMesh(Mesh target) { BakeMesh(target, false); }
 
         // linear blend skinning by the bones' current pose, into this renderer's space (with or without its scale)
         public void BakeMesh(Mesh target, bool useScale)
@@ -377,17 +358,8 @@ namespace UnityEngine
         readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; name = ""; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            props.CopyFrom(source.props);
-            keywords.UnionWith(source.keywords);
-        }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public bool HasProperty(string name) { return props.values.ContainsKey(name); }
         public void SetColor(string name, Color value) { props.SetColor(name, value); }
@@ -397,8 +369,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { props.SetTexture(name, value); }
         public Texture GetTexture(string name) { return props.GetTexture(name); }
         public void EnableKeyword(string k) { keywords.Add(k); }
-        public void DisableKeyword(string k) { keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) { return keywords.Contains(k); }
     }
 
     public class Camera : Behaviour

@@ -37,7 +37,7 @@ namespace RE9Gameplay.Tests
         /// <summary>Writes data/weapons.json and registers it as Plugin.Awake does; gives the log lines written.</summary>
         private List<string> Register(string json, Action<List<WeaponEntry>> edit = null)
         {
-            var module = Traverse.Create(PluginWorld.Load()).Field("module").GetValue<ModuleInfo>();
+            var module = PluginWorld.Module();
             File.WriteAllText(file = P("data/weapons.json"), json);
             var entries = WeaponTable.Load(file);
             edit?.Invoke(entries);

@@ -81,7 +81,7 @@ namespace RE9Gameplay.Tests
         /// <summary>Registers weapons.json entries through the plug-in's own call, under its module.</summary>
         private void Register(params string[] entries)
         {
-            var module = Traverse.Create(PluginWorld.Load()).Field("module").GetValue<ModuleInfo>();
+            var module = PluginWorld.Module();
             string file = Path.Combine(dir, "weapons.json");
             File.WriteAllText(file, "{\"weapons\":[" + string.Join(",", entries) + "]}");
             WeaponRegistry.RegisterAll(module, WeaponTable.Load(file), dir, file);

@@ -59,6 +59,19 @@ namespace RE9Gameplay.Tests
 
         private static Transform Panel() => new GameObject("case panel", typeof(RectTransform)).transform;
 
+        /// <summary>Opens the case again after the look was turned off: RE4's own case is back and Draw runs.</summary>
+        private static void ReopenShowsTheRe4Case(NativeMenus menus, Transform panel, CaseModel model)
+        {
+            menus.Case(panel);
+            FrameLoop.Step();
+            model.Draw();
+
+            Assert.Equal(1, model.Drawn);
+            Assert.True(menus.background.Root.gameObject.activeSelf);
+            Assert.True(menus.heading.Root.gameObject.activeSelf);
+            Assert.Equal(0, Named(panel, "RE9 case backdrop"));
+        }
+
         /// <summary>Sends a packet through the session; gives (its text after the call, the bridge's manifest, the texts Heard saw).</summary>
         private static (string Sent, string Bridge, string Heard) Request(string op, string text)
         {
@@ -103,14 +116,7 @@ namespace RE9Gameplay.Tests
                 Assert.All(menus.pieces, p => Assert.Equal(1, Named(p.Item1, "RE9 tile")));
 
                 PlayableCharacters.Wear(Local, BuiltIn);
-                menus.Case(panel);
-                FrameLoop.Step();
-                model.Draw();
-
-                Assert.Equal(1, model.Drawn);
-                Assert.True(menus.background.Root.gameObject.activeSelf);
-                Assert.True(menus.heading.Root.gameObject.activeSelf);
-                Assert.Equal(0, Named(panel, "RE9 case backdrop"));
+                ReopenShowsTheRe4Case(menus, panel, model);
             });
         }
 
@@ -224,14 +230,7 @@ namespace RE9Gameplay.Tests
                 Assert.Equal(1, Named(panel, "RE9 case backdrop"));
 
                 Plugin.Cfg.Re9CaseLook.Value = false;
-                menus.Case(panel);
-                FrameLoop.Step();
-                model.Draw();
-
-                Assert.Equal(1, model.Drawn);
-                Assert.True(menus.background.Root.gameObject.activeSelf);
-                Assert.True(menus.heading.Root.gameObject.activeSelf);
-                Assert.Equal(0, Named(panel, "RE9 case backdrop"));
+                ReopenShowsTheRe4Case(menus, panel, model);
             });
         }
     }

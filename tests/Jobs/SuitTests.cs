@@ -41,7 +41,7 @@ namespace RE9Gameplay.Tests
             File.WriteAllText(file, "{\"skins\":[{\"key\":\"" + key + "\",\"model\":\"" + key + ".glb\",\"voiceTemplate\":\"" + template
                 + "\",\"headMeshes\":[\"head\"],\"melee\":{\"model\":\"" + key + "_axe.glb\",\"grip\":{\"offset\":[0,0.1,0],\"euler\":[0,0,90],\"scale\":1.5},"
                 + "\"holster\":{\"offset\":[0.15,0,-0.1],\"euler\":[0,90,0]}}" + extra + "}]}");
-            LeonCharacters.RegisterAll(Traverse.Create(PluginWorld.Load()).Field<ModuleInfo>("module").Value, CharacterTable.Load(file), dir, file);
+            LeonCharacters.RegisterAll(PluginWorld.Module(), CharacterTable.Load(file), dir, file);
             string id = "re9gameplay:" + key;
             return Re4.PlayableCharacters.All.Select(c => c.Addon).FirstOrDefault(a => a != null && a.Id == id);
         }

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
-using RE9Gameplay.Weapons;
+using HarmonyLib;
+using ResidentEvil.API;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,6 +23,9 @@ namespace RE9Gameplay.Tests
             HostWorld.Join();
             return plugin;
         }
+
+        /// <summary>The module the loaded plug-in registered, to register test files under it as Awake does.</summary>
+        public static ModuleInfo Module() => Traverse.Create(Load()).Field<ModuleInfo>("module").Value;
 
         /// <summary>Log lines written since the given mark.</summary>
         public static int Mark() => ManualLogSource.History.Count;

@@ -73,12 +73,11 @@ public static class TestFiles
 // Binary glTF 2.0 (right-handed, +y up; models face +z, their left is +x): header, JSON and BIN chunks, one buffer.
 public static class Glb
 {
-    // A T-posed skinned humanoid, feet at y 0, head top at height, translations only. Bones (mixamo names): Hips,
+    // A T-posed skinned humanoid, feet at y 0, head top at 1.8 m, translations only. Bones (mixamo names): Hips,
     // Spine, Chest, UpperChest, Neck, Head; Left/Right + Shoulder, Arm, ForeArm, Hand, Hand{Thumb,Index,Middle,Ring,
     // Pinky}1-3, UpLeg, Leg, Foot, ToeBase. rename gives the name written; null drops the bone (its children hang from
-    // its parent). Skinned meshes "Body" (a box per bone) and headMesh (node headMesh + "_geo"). root: a node above all.
-    public static void Humanoid(string path, Func<string, string> rename = null, float height = 1.8f,
-        string headMesh = "Head", string root = null)
+    // its parent). Skinned meshes "Body" (a box per bone) and "Head" (node "Head_geo").
+    public static void Humanoid(string path, Func<string, string> rename = null)
     {
         var bones = new List<(string n, int p, float[] pos, float t)>();
         int Add(string n, int p, float x, float y, float z, float t)
@@ -104,7 +103,6 @@ public static class Glb
             Add(side + "ToeBase", foot, 0, -.07f, .12f, .06f);
         }
 
-        float s = height / 1.8f;
         var name = bones.Select(b => rename == null ? b.n : rename(b.n)).ToArray();
         var kept = Enumerable.Range(0, bones.Count).Where(i => name[i] != null).ToList();
         int Up(int i) { while (i >= 0 && name[i] == null) i = bones[i].p; return i; }
@@ -115,7 +113,7 @@ public static class Glb
         {
             int p = Up(bones[i].p);
             var kids = kept.Where(c => Up(bones[c].p) == i).Select(c => kept.IndexOf(c)).ToList();
-            nodes.Add("{\"name\":" + Q(name[i]) + ",\"translation\":" + Fs(bones[i].pos.Select((v, a) => (v - (p >= 0 ? bones[p].pos[a] : 0)) * s))
+            nodes.Add("{\"name\":" + Q(name[i]) + ",\"translation\":" + Fs(bones[i].pos.Select((v, a) => v - (p >= 0 ? bones[p].pos[a] : 0)))
                 + (kids.Count > 0 ? ",\"children\":[" + string.Join(",", kids) + "]" : "") + "}");
             if (p < 0) roots.Add(nodes.Count - 1);
         }
@@ -125,21 +123,16 @@ public static class Glb
             int c = bones.FindIndex(b => b.p == i);
             float[] a = bones[i].pos, e = c >= 0 ? bones[c].pos : a;
             float h = bones[i].t / 2;
-            if (i != head) body.Add((a.Zip(e, (u, v) => (Math.Min(u, v) - h) * s).ToArray(), a.Zip(e, (u, v) => (Math.Max(u, v) + h) * s).ToArray(), J(i)));
+            if (i != head) body.Add((a.Zip(e, (u, v) => Math.Min(u, v) - h).ToArray(), a.Zip(e, (u, v) => Math.Max(u, v) + h).ToArray(), J(i)));
         }
         var hp = bones[head].pos;
-        var headBox = (new[] { (hp[0] - .1f) * s, (hp[1] - .04f) * s, (hp[2] - .1f) * s }, new[] { (hp[0] + .1f) * s, height, (hp[2] + .12f) * s }, J(head));
+        var headBox = (new[] { hp[0] - .1f, hp[1] - .04f, hp[2] - .1f }, new[] { hp[0] + .1f, 1.8f, hp[2] + .12f }, J(head));
         var g = new Writer();
         int ibm = g.Floats(kept.SelectMany(i => new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0,
-            -bones[i].pos[0] * s, -bones[i].pos[1] * s, -bones[i].pos[2] * s, 1 }).ToArray(), 16, false);
-        var meshes = new List<string> { g.Mesh("Body", body, true, false), g.Mesh(headMesh, new() { headBox }, true, false) };
+            -bones[i].pos[0], -bones[i].pos[1], -bones[i].pos[2], 1 }).ToArray(), 16, false);
+        var meshes = new List<string> { g.Mesh("Body", body, true, false), g.Mesh("Head", new() { headBox }, true, false) };
         roots.Add(nodes.Count); nodes.Add("{\"name\":\"Body\",\"mesh\":0,\"skin\":0}");
-        roots.Add(nodes.Count); nodes.Add("{\"name\":" + Q(headMesh + "_geo") + ",\"mesh\":1,\"skin\":0}");
-        if (root != null)
-        {
-            nodes.Add("{\"name\":" + Q(root) + ",\"children\":[" + string.Join(",", roots) + "]}");
-            roots = new List<int> { nodes.Count - 1 };
-        }
+        roots.Add(nodes.Count); nodes.Add("{\"name\":\"Head_geo\",\"mesh\":1,\"skin\":0}");
         g.Save(path, roots, nodes, meshes, "\"skins\":[{\"joints\":[" + string.Join(",", kept.Select((_, k) => k))
             + "],\"inverseBindMatrices\":" + ibm + "}]", null);
     }
