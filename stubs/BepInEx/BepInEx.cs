@@ -1,6 +1,8 @@
 // Stand-in for the mod loader (namespace BepInEx): the plug-in base class, its attributes, config entries and log.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -59,15 +61,32 @@ namespace BepInEx
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
-            Config = new ConfigFile();
+            Config = new ConfigFile(Path.Combine(AppContext.BaseDirectory, "BepInEx", "config", (meta != null ? meta.GUID : GetType().Name) + ".cfg"));
         }
     }
 }
 
 namespace BepInEx.Configuration
 {
+    // Reads the user's settings file once: "[Section]" lines, "Key = value" lines, "#" comments.
     public class ConfigFile
     {
+        private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+
+        public ConfigFile(string path)
+        {
+            if (!File.Exists(path)) return;
+            string section = "";
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (eq > 0) saved[section + "\n" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+            }
+        }
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -75,7 +94,15 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            return new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            // A saved value that does not read as T keeps the default.
+            if (saved.TryGetValue(section + "\n" + key, out string text))
+            {
+                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (FormatException) { }
+                catch (OverflowException) { }
+            }
+            return entry;
         }
     }
 
