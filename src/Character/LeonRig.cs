@@ -213,10 +213,13 @@ namespace RE9Gameplay.Character
                         if (r.enabled && hiddenKnife.Add(r)) r.enabled = false;
                 }
             }
-            // Renderers in hiddenKnife are forced off every frame, not only when first found.
+            // Renderers in hiddenKnife are forced off every frame while the knife is out, then
+            // switched on again and forgotten once it is put away.
             foreach (Renderer r in hiddenKnife)
-                if (r != null && r.enabled) r.enabled = false;
+                if (r != null) r.enabled = !knifeOut;
+            if (!knifeOut) hiddenKnife.Clear();
             PlaceHatchet(knifeOut);
+            HideHeadInFirstPerson();
         }
 
         // Per-frame pose in RE4 mode: copy or follow the RE4 rig, then hands, anchors and knife.
@@ -646,6 +649,7 @@ namespace RE9Gameplay.Character
                 headRenderers = headProxy.GetComponentsInChildren<Renderer>(true);
                 started = true; startTime = UnityEngine.Time.time;
             }
+            else if (headProxy != null) headRenderers = headProxy.GetComponentsInChildren<Renderer>(true);
             // The rack pose bends freshly resolved bones once. On a rebound model, Re4Frame
             // applies the followers on the rack instead.
             if (onRack && !rebound) { try { RackPose(); } catch (Exception e) { Plugin.Log.LogWarning("RE9Gameplay rack pose (" + skin.Key + "): " + e.Message); } }

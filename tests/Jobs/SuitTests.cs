@@ -176,11 +176,21 @@ namespace RE9Gameplay.Tests
                 Assert.True(hatchet.gameObject.activeSelf && hatchet.parent == root.transform.Find("RightHand"));
                 Assert.False(held.enabled);
                 Run("pistol", fwd);
+                Assert.True(held.enabled, "what the hand held is shown again after the knife");
                 Assert.True(hatchet.gameObject.activeSelf && hatchet.parent == root.transform);
                 Near(Suit("Hips").position + new Vector3(0.15f, 0, -0.1f), hatchet.position, 1e-3f, "holster");
                 Near(hand.position, root.transform.Find("RightHand").position, 1e-4f, "hand proxy");
                 Near(Suit("Head").position, root.transform.Find("Head").position, 1e-4f, "head proxy");
                 Near(Suit("UpperChest").position, root.transform.Find("Chest").position, 1e-4f, "chest proxy");
+
+                // First person: the head casts only shadows while the local camera is inside it, and is shown again outside.
+                Renderer head = root.transform.Find("Head").GetComponentInChildren<Renderer>(true);
+                player.transform.position += GameNetworkManager.Instance.localPlayerController.gameplayCamera.transform.position - Suit("Head").position;
+                Run("pistol", fwd);
+                Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly, head.shadowCastingMode);
+                player.transform.position += Vector3.right * 2f;
+                Run("pistol", fwd);
+                Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, head.shadowCastingMode);
 
                 // On the rack: turned by rackYaw, arms down.
                 var rack = Spawn(def, new GameObject("Rack").AddComponent<UnlockableSuit>().transform);
