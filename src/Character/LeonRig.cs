@@ -641,15 +641,14 @@ namespace RE9Gameplay.Character
             onRack = GetComponentInParent<UnlockableSuit>() != null;
             // re4Mode is read once here, so UseRe4 has to run before Start or the RE4 per-frame
             // pose never starts.
+            if (headProxy != null) headRenderers = headProxy.GetComponentsInChildren<Renderer>(true);
             if (re4Mode)
             {
                 HideRe4Meshes();
                 modelNode.gameObject.SetActive(true);
                 headProxy.gameObject.SetActive(true);
-                headRenderers = headProxy.GetComponentsInChildren<Renderer>(true);
                 started = true; startTime = UnityEngine.Time.time;
             }
-            else if (headProxy != null) headRenderers = headProxy.GetComponentsInChildren<Renderer>(true);
             // The rack pose bends freshly resolved bones once. On a rebound model, Re4Frame
             // applies the followers on the rack instead.
             if (onRack && !rebound) { try { RackPose(); } catch (Exception e) { Plugin.Log.LogWarning("RE9Gameplay rack pose (" + skin.Key + "): " + e.Message); } }
