@@ -98,9 +98,9 @@ namespace RE9Gameplay.Character
                     // Unknown slot names are skipped silently. Count is rejected because it is not
                     // a real slot index.
                     if (!Enum.TryParse(key, true, out slot) || slot == Slot.Count) continue;
-                    // Matched by node name only, case-insensitively; the first hit in
-                    // breadth-first order wins.
-                    Transform t = FindExact(all, o.Value);
+                    // Matched by node name, case-insensitively, the first hit in breadth-first
+                    // order winning; otherwise as a path below root.
+                    Transform t = FindExact(all, o.Value) ?? root.Find(o.Value);
                     if (t != null) { map[(int)slot] = t; continue; }
                     if (log != null) log.AppendLine("  override " + o.Key + " = " + o.Value + ": no such bone");
                 }
@@ -191,7 +191,7 @@ namespace RE9Gameplay.Character
             int cut = anchor != null ? chain.IndexOf(anchor.parent) : -1;
             // Without a usable shoulder parent, the last two chain bones become neck and head.
             // With an empty chain, cut is 0 and both lists end up empty.
-            if (cut < 0) cut = Mathf.Max(0, chain.Count - 2);
+            if (cut < 0) cut = Mathf.Max(0, chain.Count - 3);
 
             // Min only matters for an empty chain, where cut + 1 exceeds Count.
             var lumbar = chain.GetRange(0, Mathf.Min(chain.Count, cut + 1));
@@ -351,9 +351,9 @@ namespace RE9Gameplay.Character
             Slot[] below;
             switch (s)
             {
-                case Slot.Hips:       below = new[] { Slot.Spine, Slot.Chest, Slot.UpperChest, Slot.Neck }; break;
-                case Slot.Spine:      below = new[] { Slot.Chest, Slot.UpperChest, Slot.Neck }; break;
-                case Slot.Chest:      below = new[] { Slot.UpperChest, Slot.Neck }; break;
+                case Slot.Hips:       below = new[] { Slot.Spine, Slot.Chest, Slot.UpperChest, Slot.Neck, Slot.Head }; break;
+                case Slot.Spine:      below = new[] { Slot.Chest, Slot.UpperChest, Slot.Neck, Slot.Head }; break;
+                case Slot.Chest:      below = new[] { Slot.UpperChest, Slot.Neck, Slot.Head }; break;
                 case Slot.UpperChest: below = new[] { Slot.Neck, Slot.Head }; break;
                 case Slot.Neck:       below = new[] { Slot.Head }; break;
                 case Slot.LShoulder:  below = new[] { Slot.LUpperArm }; break;

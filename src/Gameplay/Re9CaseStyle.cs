@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -19,6 +20,8 @@ namespace RE9Gameplay.Gameplay
         /// </summary>
         private static FieldInfo gridField, piecesField, backgroundField, headingField;
         private static FieldInfo uiRoot;
+        /// <summary>Each recoloured grid line's own colour, put back when RE4's case is shown again.</summary>
+        private static readonly Dictionary<Graphic, Color> lineColors = new Dictionary<Graphic, Color>();
 
         private static readonly Color Backdrop = new Color(0.020f, 0.020f, 0.025f, 0.78f);
         private static readonly Color GridLine = new Color(0.82f, 0.83f, 0.86f, 0.30f);
@@ -79,6 +82,18 @@ namespace RE9Gameplay.Gameplay
                 if (!active)
                 {
                     if (existing != null) UnityEngine.Object.Destroy(existing.gameObject);
+                    // the grid lines get their own colours back and the tiles go
+                    if (gridField?.GetValue(__instance) is IList lines)
+                        foreach (object cell in lines)
+                            if (Item1(cell) is RectTransform line)
+                                foreach (var g in line.GetComponents<Graphic>())
+                                    if (lineColors.Remove(g, out Color own)) g.color = own;
+                    if (piecesField?.GetValue(__instance) is IList tiled)
+                        foreach (object p in tiled)
+                        {
+                            var tile = Item1(p) is RectTransform rt ? rt.Find("RE9 tile") : null;
+                            if (tile != null) UnityEngine.Object.Destroy(tile.gameObject);
+                        }
                     return;
                 }
                 if (panel == null) return;
@@ -100,7 +115,7 @@ namespace RE9Gameplay.Gameplay
                     rt.SetAsFirstSibling();
                 }
 
-                // every grid line is recoloured and each piece gets a tile under it
+                // every grid line is recoloured (its own colour kept) and each piece gets a tile under it
                 var grid = gridField?.GetValue(__instance) as IList;
                 if (grid != null)
                     foreach (object cell in grid)
@@ -109,7 +124,10 @@ namespace RE9Gameplay.Gameplay
                         var line = Item1(cell) as RectTransform;
                         if (line is not null)
                             foreach (var g in line.GetComponents<Graphic>())
+                            {
+                                lineColors.TryAdd(g, g.color);
                                 g.color = GridLine;
+                            }
                     }
                 var pieces = piecesField?.GetValue(__instance) as IList;
                 if (pieces != null)

@@ -59,7 +59,8 @@ namespace RE9Gameplay.Tests
 
         private static Transform Panel() => new GameObject("case panel", typeof(RectTransform)).transform;
 
-        /// <summary>Opens the case again after the look was turned off: RE4's own case is back and Draw runs.</summary>
+        /// <summary>Opens the case again after the look was turned off: RE4's own case (background, heading, grid colours,
+        /// untiled pieces) is back and Draw runs.</summary>
         private static void ReopenShowsTheRe4Case(NativeMenus menus, Transform panel, CaseModel model)
         {
             menus.Case(panel);
@@ -70,6 +71,8 @@ namespace RE9Gameplay.Tests
             Assert.True(menus.background.Root.gameObject.activeSelf);
             Assert.True(menus.heading.Root.gameObject.activeSelf);
             Assert.Equal(0, Named(panel, "RE9 case backdrop"));
+            Assert.All(menus.grid, g => Assert.Equal(new Color(0f, 0f, 0f, 0.6f), g.Item2.color));
+            Assert.All(menus.pieces, p => Assert.Equal(0, Named(p.Item1, "RE9 tile")));
         }
 
         /// <summary>Sends a packet through the session; gives (its text after the call, the bridge's manifest, the texts Heard saw).</summary>

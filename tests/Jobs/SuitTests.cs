@@ -297,8 +297,9 @@ namespace RE9Gameplay.Tests
 
             var log = new StringBuilder();
             var map = HumanBones.Resolve(rig[""], new Dictionary<string, string> { ["lhand"] = "index_01_l",
-                ["Count"] = "pelvis", ["Tail"] = "pelvis", ["RFoot"] = "nosuch" }, null, log);
-            Assert.Equal(("index_01_l", "RightHand2", "RightFoot"), (map[(int)Slot.LHand].name, map[(int)Slot.RHand].name, map[(int)Slot.RFoot].name));
+                ["Count"] = "pelvis", ["Tail"] = "pelvis", ["RFoot"] = "nosuch", ["LFoot"] = "pelvis/thigh.L/calf.L" }, null, log);
+            Assert.Equal(("index_01_l", "RightHand2", "RightFoot", "calf.L"),
+                (map[(int)Slot.LHand].name, map[(int)Slot.RHand].name, map[(int)Slot.RFoot].name, map[(int)Slot.LFoot].name));
             Assert.Contains("override RFoot = nosuch: no such bone", log.ToString());
             Assert.DoesNotContain("Tail", log.ToString());
 
