@@ -12,7 +12,7 @@ using Xunit;
 
 namespace RE9Gameplay.Tests
 {
-    /// <summary>Issue 6: add-on guns from weapons.json, their .glb models and .wav sounds, registered through the
+    /// <summary>Add-on guns from weapons.json, their .glb models and .wav sounds, registered through the
     /// plug-in's own call under the loaded plug-in's module, in a temp plug-in folder.</summary>
     public class GunTests : TempFolder
     {

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace RE9Gameplay.Tests
 {
-    /// <summary>Issue 8: the host ticks driven by the add-on host's Update event (findable guns after a landing,
+    /// <summary>The host ticks driven by the add-on host's Update event (findable guns after a landing,
     /// Merchant pictures, the Alligator Snapper starter, the older kit given back). Every config value, flag, world
     /// object and FindWeight a test changes is put back in Dispose.</summary>
     public class HostTickTests : IDisposable

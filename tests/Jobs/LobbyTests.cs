@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RE9Gameplay.Tests
 {
-    /// <summary>Issue 9: the catalogue log, the RE9 case look, the second add-on's hello and the first-person
+    /// <summary>The catalogue log, the RE9 case look, the second add-on's hello and the first-person
     /// body, driven through the loaded plug-in's patches and the host's own calls.</summary>
     public class LobbyTests
     {
