@@ -748,9 +748,9 @@ namespace RE9Gameplay.Assets
             var color = bc != null && bc.Length == 4 ? new Color(bc[0], bc[1], bc[2], bc[3]) : Color.white;
             float metallic = MiniJson.GetFloat(pbr, "metallicFactor", 1f);
             float roughness = MiniJson.GetFloat(pbr, "roughnessFactor", 1f);
-            var albedo = TextureFor(MiniJson.GetObj(pbr, "baseColorTexture"), 0);
+            var albedo = TextureFor(MiniJson.GetObj(pbr, "baseColorTexture"), UsageColor);
             var normalTex = MiniJson.GetObj(mat, "normalTexture");
-            var bump = TextureFor(normalTex, 1);
+            var bump = TextureFor(normalTex, UsageNormal);
             float bumpScale = MiniJson.GetFloat(normalTex, "scale", 1f);
             int mrImage = ImageIndex(MiniJson.GetObj(pbr, "metallicRoughnessTexture"));
             int aoImage = ImageIndex(MiniJson.GetObj(mat, "occlusionTexture"));
@@ -759,7 +759,7 @@ namespace RE9Gameplay.Assets
             Texture2D mask = (mrImage >= 0 || aoImage >= 0) ? MaskMap(mrImage, aoImage, metallic, roughness) : null;
             float[] em = MiniJson.GetFloats(mat, "emissiveFactor");
             var emission = em != null && em.Length == 3 ? new Color(em[0], em[1], em[2]) : Color.black;
-            var emissionTex = TextureFor(MiniJson.GetObj(mat, "emissiveTexture"), 0);
+            var emissionTex = TextureFor(MiniJson.GetObj(mat, "emissiveTexture"), UsageColor);
             string alphaMode = MiniJson.GetString(mat, "alphaMode", "OPAQUE");
             // BLEND is rendered as an alpha cutout, not as transparency.
             bool cutout = alphaMode == "MASK" || alphaMode == "BLEND";

@@ -95,10 +95,10 @@ internal sealed class HandPoser
 
         Transform reach = middle.Length > 0 ? middle[0] : index.Length > 0 ? index[0] : null;
         Transform across = index.Length > 0 ? index[0] : null;
-        Transform view = pinky.Length > 0 ? pinky[0] : ring.Length > 0 ? ring[0] : null;
-        if (reach == null || across == null || view == null) return h;
+        Transform pinkySide = pinky.Length > 0 ? pinky[0] : ring.Length > 0 ? ring[0] : null;
+        if (reach == null || across == null || pinkySide == null) return h;
         Vector3 f0 = bone.InverseTransformDirection(reach.position - bone.position).normalized;
-        Vector3 s0 = bone.InverseTransformDirection(across.position - view.position);
+        Vector3 s0 = bone.InverseTransformDirection(across.position - pinkySide.position);
         s0 = Vector3.ProjectOnPlane(s0, f0).normalized;
         // A zero or parallel span normalizes to a zero vector. The hand then stays invalid and
         // Pose skips it.
@@ -122,7 +122,7 @@ internal sealed class HandPoser
     /// their targets and relax. Elbows go back, down and out.</summary>
     public void Pose(Transform gun, bool knife, Transform[] leo, Transform[] re4, Vector3 charForward, Vector3 charRight, Vector3 charUp, float scale)
     {
-        // The elbow hint sits 0.3 behind, 0.25 below and 0.25 to the side of the upper bone,
+        // The elbow hint sits 0.3 behind, 0.25 below and 0.25 to the side of the lower arm bone,
         // scaled with the character.
         Vector3 Hint(Transform lower, float side) =>
             lower.position + (-charForward * .3f - charUp * .25f + charRight * (.25f * side)) * scale;
@@ -130,36 +130,37 @@ internal sealed class HandPoser
         // values stay in them.
         bool held = gun != null && gun.gameObject.activeInHierarchy && GunFrame(gun, out gunForward, out gunUp, out gunPalm);
         Vector3 f = gunForward, up = gunUp;
-        Vector3 crossB = Vector3.Cross(up, f);
+        Vector3 across = Vector3.Cross(up, f);
         // Only the x scale is used; the floor avoids dividing by zero on a collapsed weapon.
         float gs = gun != null ? Mathf.Max(1e-4f, gun.lossyScale.x) : 1f;
         // The lower the barrel points relative to the character's up, the further the
         // grip shifts forward along it.
         float toBarrel = held ? Mathf.Clamp01(1f - (Vector3.Dot(f, charUp) - .25f) / .45f) : 0f;
         Vector3 palmOut = f * (AimForward * gs * toBarrel);
-        Vector3 strap = (crossB * GripRight + up * GripUp) * gs;
-        Transform rClav = leo[11], rUpper = leo[12], lClav = leo[7], lUpper = leo[8];
-        if (right.Valid && rUpper != null)
+        Vector3 gripOffset = (across * GripRight + up * GripUp) * gs;
+        Transform rUpper = leo[(int)Slot.RUpperArm], rLower = leo[(int)Slot.RLowerArm];
+        Transform lUpper = leo[(int)Slot.LUpperArm], lLower = leo[(int)Slot.LLowerArm];
+        if (right.Valid && rLower != null)
         {
             if (held)
             {
                 // Fingers along the barrel, tilted slightly up; palm facing across it.
-                Quaternion tr = Target(right, f + up * .28f, -crossB);
+                Quaternion tr = Target(right, f + up * .28f, -across);
                 // Wrist on the grip point, slightly across the barrel and down onto it.
-                PlaceWrist(right, rClav, rUpper, Hint(rUpper, 1f), gun.position + strap + crossB * (GripRight * gs) - up * (.025f * gs) + palmOut, tr);
+                PlaceWrist(right, rUpper, rLower, Hint(rLower, 1f), gun.position + gripOffset + across * (GripRight * gs) - up * (.025f * gs) + palmOut, tr);
                 Curl(right, Grip, Trigger, ThumbGrip);
             }
             else
             {
                 // Reach first, then restore the captured bind rotation unless the wrists are fixed.
-                Reach(rClav, rUpper, right.Bone, re4[13], Hint(rUpper, 1f));
+                Reach(rUpper, rLower, right.Bone, re4[(int)Slot.RHand], Hint(rLower, 1f));
                 // Restoring the bind rotation after the reach keeps the IK from leaving the wrist
                 // twisted.
                 if (!FixedWrists) right.Bone.localRotation = right.BindLocal;
                 Curl(right, knife ? Fist : Relaxed, knife ? Fist : Relaxed, knife ? ThumbGrip : ThumbRelaxed);
             }
         }
-        if (left.Valid && lUpper != null)
+        if (left.Valid && lLower != null)
         {
             if (held)
             {
@@ -171,21 +172,21 @@ internal sealed class HandPoser
                     // point.
                     Vector3 supportPoint = support != null ? support.position : gunPalm + f * .3f * gs;
                     supportPoint -= up * GripUp * gs;
-                    Quaternion tl = Target(left, f * .3f + crossB * .9f, up);
-                    Place(left, lClav, lUpper, Hint(lUpper, -1f), supportPoint, tl);
+                    Quaternion tl = Target(left, f * .3f + across * .9f, up);
+                    Place(left, lUpper, lLower, Hint(lLower, -1f), supportPoint, tl);
                     Curl(left, Support, Support, ThumbGrip);
                 }
                 else
                 {
                     // Splayed hand near the grip, fingers along and across the barrel.
-                    Quaternion tl = Target(left, f * .92f + crossB * .37f - up * .14f, crossB * .92f + up * .2f - f * .33f);
-                    PlaceWrist(left, lClav, lUpper, Hint(lUpper, -1f), gun.position + strap + (-crossB * .083f - up * .011f + f * GripUp) * gs + palmOut, tl);
+                    Quaternion tl = Target(left, f * .92f + across * .37f - up * .14f, across * .92f + up * .2f - f * .33f);
+                    PlaceWrist(left, lUpper, lLower, Hint(lLower, -1f), gun.position + gripOffset + (-across * .083f - up * .011f + f * GripUp) * gs + palmOut, tl);
                     Curl(left, Support, Support, ThumbSupport);
                 }
             }
             else
             {
-                Reach(lClav, lUpper, left.Bone, re4[9], Hint(lUpper, -1f));
+                Reach(lUpper, lLower, left.Bone, re4[(int)Slot.LHand], Hint(lLower, -1f));
                 if (!FixedWrists) left.Bone.localRotation = left.BindLocal;
                 Curl(left, Relaxed, Relaxed, ThumbRelaxed);
             }
@@ -246,9 +247,9 @@ internal sealed class HandPoser
     // Fingers curl around forward cross palm normal, the thumb around side cross palm normal.
     private static void Curl(Hand h, float[] fingers, float[] index, float[] thumb)
     {
-        Vector3 across = h.Bone.TransformDirection(h.F), down = h.Bone.TransformDirection(h.N);
+        Vector3 forward = h.Bone.TransformDirection(h.F), down = h.Bone.TransformDirection(h.N);
         Vector3 side = h.Bone.TransformDirection(h.S);
-        Vector3 axis = Vector3.Cross(across, down), tAxis = Vector3.Cross(side, down);
+        Vector3 axis = Vector3.Cross(forward, down), tAxis = Vector3.Cross(side, down);
         // Only the first chain (index) uses its own angle set; the other fingers share one.
         for (int i = 0; i < h.Fingers.Length; i++) CurlChain(h, h.Fingers[i], axis, i == 0 ? index : fingers);
         CurlChain(h, h.Thumb, tAxis, thumb);
@@ -332,8 +333,8 @@ internal sealed class HandPoser
         float gs = Mathf.Max(1e-4f, gun.lossyScale.x);
         // With no renderers min stays above max and the gun counts as short. Example: a 0.6 world
         // span at scale 1 is long, but at scale 2 it is 0.3 and short.
-        bool lng = maxA > minA && (maxA - minA) / gs > .5f;
-        longGun[gun] = lng;
-        return lng;
+        bool isLong = maxA > minA && (maxA - minA) / gs > .5f;
+        longGun[gun] = isLong;
+        return isLong;
     }
 }

@@ -16,7 +16,7 @@ namespace RE9Gameplay.Character
         /// stay null, so alias matching skips them and only SpineChain, the rig path or overrides
         /// fill them.
         /// </summary>
-        private static readonly string[][] Aliases = new string[22][];
+        private static readonly string[][] Aliases = new string[(int)Slot.Count][];
 
         /// <summary>Helper and detail bones; matching those would take the wrong part.</summary>
         private static readonly string[] Ignore = { "twist", "roll", "helper", "_end", ".end", "nub",
@@ -77,7 +77,7 @@ namespace RE9Gameplay.Character
         /// <param name="overridePrefix">When set, only keys starting with it are used, with the prefix removed; otherwise keys containing a dot are skipped.</param>
         public static Transform[] Resolve(Transform root, IDictionary<string, string> overrides, string overridePrefix, StringBuilder log)
         {
-            var map = new Transform[22];
+            var map = new Transform[(int)Slot.Count];
             var all = new List<Transform>();
             Collect(root, all);
 
@@ -143,7 +143,7 @@ namespace RE9Gameplay.Character
             }
 
             if (log != null)
-                for (int i = 0; i < 22; i++)
+                for (int i = 0; i < (int)Slot.Count; i++)
                     log.AppendLine("  " + ((Slot)i).ToString().PadRight(11) + " "
                         + (map[i] != null ? Path(root, map[i]) : "(none)"));
 

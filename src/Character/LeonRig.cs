@@ -20,16 +20,16 @@ namespace RE9Gameplay.Character
     internal sealed class LeonRig : MonoBehaviour
     {
         /// <summary>
-        /// Every 22-element array is indexed by (int)Slot. A null bone marks a slot missing on that
+        /// Every slot array is indexed by (int)Slot. A null bone marks a slot missing on that
         /// skeleton, and it is skipped.
         /// </summary>
-        private readonly Transform[] nat = new Transform[22];
-        private readonly Transform[] leo = new Transform[22];
-        private readonly Quaternion[] natRest = new Quaternion[22];
-        private readonly Quaternion[] leoRest = new Quaternion[22];
-        private readonly Quaternion[] corr = new Quaternion[22];
-        private readonly Vector3[] natPos = new Vector3[22];
-        private readonly Vector3[] leoPos = new Vector3[22];
+        private readonly Transform[] nat = new Transform[(int)Slot.Count];
+        private readonly Transform[] leo = new Transform[(int)Slot.Count];
+        private readonly Quaternion[] natRest = new Quaternion[(int)Slot.Count];
+        private readonly Quaternion[] leoRest = new Quaternion[(int)Slot.Count];
+        private readonly Quaternion[] corr = new Quaternion[(int)Slot.Count];
+        private readonly Vector3[] natPos = new Vector3[(int)Slot.Count];
+        private readonly Vector3[] leoPos = new Vector3[(int)Slot.Count];
         private float hipRatio = 1f;
         private float palmDist = 0.07f;
         private RE9Gameplay.Data.SkinEntry skin;
@@ -43,7 +43,7 @@ namespace RE9Gameplay.Character
 
         // RE4 skeleton mode: the model takes RE4 authored rotations as a per-frame delta from
         // its own rest, in the model's space (corr = model rest relative to RE4's model).
-        private readonly Quaternion[] re4Rest = new Quaternion[22];
+        private readonly Quaternion[] re4Rest = new Quaternion[(int)Slot.Count];
         private Transform re4Root, modelNode;
         private readonly System.Collections.Generic.List<Follower> followers = new System.Collections.Generic.List<Follower>();
         private Transform[] re4;
@@ -95,13 +95,13 @@ namespace RE9Gameplay.Character
             leo[(int)Slot.LToes] = leo[(int)Slot.RToes] = null;
 
             Quaternion inv = Quaternion.Inverse(root.rotation);
-            Vector3[] re4Pos = new Vector3[22];
-            for (int i = 0; i < 22; i++)
+            Vector3[] re4Pos = new Vector3[(int)Slot.Count];
+            for (int i = 0; i < (int)Slot.Count; i++)
             {
                 if (re4[i] != null) { re4Rest[i] = inv * Frame(re4[i]); re4Pos[i] = root.InverseTransformPoint(re4[i].position); }
                 if (leo[i] != null) { leoRest[i] = inv * leo[i].rotation; leoPos[i] = root.InverseTransformPoint(leo[i].position); }
             }
-            for (int s = 0; s < 22; s++)
+            for (int s = 0; s < (int)Slot.Count; s++)
             {
                 corr[s] = Quaternion.identity;
                 if (re4[s] == null || leo[s] == null) continue;
@@ -114,13 +114,13 @@ namespace RE9Gameplay.Character
                 if (er.sqrMagnitude > 1e-10f && ld.sqrMagnitude > 1e-10f)
                     corr[s] = Quaternion.FromToRotation(ld, er);
             }
-            re4HipRest = re4Pos[0];
-            float h0 = re4HipRest.y, l0 = leoPos[0].y;
+            re4HipRest = re4Pos[(int)Slot.Hips];
+            float h0 = re4HipRest.y, l0 = leoPos[(int)Slot.Hips].y;
             // Ratio of the model's hip height to the RE4 rig's. Example: model hips at 0.95 over
             // RE4 hips at 1.0 give 0.95; RE4 hips near zero fall back to 1.
             hipRatio = Mathf.Abs(h0) > 0.0001f ? l0 / h0 : 1f;
 
-            re4Mode = leo[0] != null && re4[0] != null;
+            re4Mode = leo[(int)Slot.Hips] != null && re4[(int)Slot.Hips] != null;
             if (re4Mode && Plugin.Cfg.Re4Skeleton.Value)
             {
                 // On an exception rebound stays false, and Re4Frame uses the pose-copy path
@@ -235,7 +235,7 @@ namespace RE9Gameplay.Character
             if (!rebound)
             {
                 Quaternion rootRot = root.rotation, invRoot = Quaternion.Inverse(rootRot);
-                for (int s = 0; s < 22; s++)
+                for (int s = 0; s < (int)Slot.Count; s++)
                 {
                     Transform src = re4[s], dst = leo[s];
                     if (src == null || dst == null) continue;
@@ -718,7 +718,7 @@ namespace RE9Gameplay.Character
                 Matrix4x4 rootInv = root.worldToLocalMatrix;
                 // Native rests are stored relative to the player and model rests relative to the
                 // root, the same spaces Retarget uses.
-                for (int s = 0; s < 22; s++)
+                for (int s = 0; s < (int)Slot.Count; s++)
                 {
                     if (nat[s] != null)
                     {
@@ -734,8 +734,8 @@ namespace RE9Gameplay.Character
                         leoPos[s] = m.GetColumn(3);
                     }
                 }
-                for (int s = 0; s < 22; s++) corr[s] = Quaternion.identity;
-                for (int s = 0; s < 22; s++)
+                for (int s = 0; s < (int)Slot.Count; s++) corr[s] = Quaternion.identity;
+                for (int s = 0; s < (int)Slot.Count; s++)
                 {
                     if (nat[s] == null || leo[s] == null) continue;
                     Slot? np = HumanBones.ChildOf((Slot)s, nat), lp = HumanBones.ChildOf((Slot)s, leo);
@@ -802,7 +802,7 @@ namespace RE9Gameplay.Character
         private void Retarget()
         {
             Quaternion invPlayer = Quaternion.Inverse(player.transform.rotation), rootRot = root.rotation;
-            for (int s = 0; s < 22; s++)
+            for (int s = 0; s < (int)Slot.Count; s++)
             {
                 Transform n = nat[s], l = leo[s];
                 if (n == null || l == null) continue;

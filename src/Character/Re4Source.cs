@@ -102,8 +102,8 @@ namespace RE9Gameplay.Character
                     continue;
                 byId[id] = transform;
             }
-            // Indexed by slot. The size 22 matches the slot arrays the rebinder loops over.
-            var bones = new Transform[22];
+            // Indexed by slot, like the slot arrays the rebinder loops over.
+            var bones = new Transform[(int)Slot.Count];
             foreach (var pair in BoneIds)
                 if (byId.TryGetValue(pair.Value, out var bone))
                     bones[(int)pair.Key] = bone;

@@ -104,7 +104,7 @@ namespace RE9Gameplay.Character
             List<Follower> followers)
         {
             followers.Clear();
-            if (leo[0] == null || re4[0] == null)
+            if (leo[(int)Slot.Hips] == null || re4[(int)Slot.Hips] == null)
                 return false;
             // The model's local poses are saved so a failed rebind can put them back.
             var all = modelNode.GetComponentsInChildren<Transform>(true);
@@ -150,7 +150,7 @@ namespace RE9Gameplay.Character
             var parentRotation = root.rotation;
             // Each slot gets a world rotation built from the root rotation, then the slot's
             // correction, then its rest rotation.
-            for (var i = 0; i < 22; i++)
+            for (var i = 0; i < (int)Slot.Count; i++)
             {
                 var leoBone = leo[i];
                 var re4Bone = re4[i];
@@ -194,7 +194,7 @@ namespace RE9Gameplay.Character
                     foreach (var transform in leo[(int)slot].GetComponentsInChildren<Transform>(true))
                         keep.Add(transform);
             // The RE4 rig's ids are read under the topmost ancestor of its hips below the root.
-            var chain = re4[0];
+            var chain = re4[(int)Slot.Hips];
             // Stops at the child of root, or at the top of the hierarchy when root is not an
             // ancestor. For duplicate ids, the first transform found wins.
             while (chain.parent != null && chain.parent != root)
@@ -210,7 +210,7 @@ namespace RE9Gameplay.Character
             }
             // Only slots present in both rigs are mapped.
             var slotOf = new Dictionary<Transform, int>();
-            for (var i = 0; i < 22; i++)
+            for (var i = 0; i < (int)Slot.Count; i++)
                 if (leo[i] != null && re4[i] != null)
                     slotOf[leo[i]] = i;
             // Skinned meshes under the model and under the extra root are both rebound.
@@ -251,11 +251,11 @@ namespace RE9Gameplay.Character
                     continue;
                 var bones = new Transform[entry.BoneKeys.Length];
                 for (var j = 0; j < bones.Length; j++)
-                    bones[j] = nameToBone.TryGetValue(entry.BoneKeys[j], out var found) ? found : re4[0];
+                    bones[j] = nameToBone.TryGetValue(entry.BoneKeys[j], out var found) ? found : re4[(int)Slot.Hips];
                 renderers[i].sharedMesh = entry.Mesh;
                 renderers[i].bones = bones;
-                renderers[i].rootBone = re4[0];
-                renderers[i].localBounds = BoundsAround(entry.Mesh.bounds, renderers[i].transform, re4[0]);
+                renderers[i].rootBone = re4[(int)Slot.Hips];
+                renderers[i].localBounds = BoundsAround(entry.Mesh.bounds, renderers[i].transform, re4[(int)Slot.Hips]);
             }
             // The kept hands follow the RE4 hands.
             foreach (var slot in new[] { Slot.RHand, Slot.LHand })
@@ -306,7 +306,7 @@ namespace RE9Gameplay.Character
                                 return parent;
                         }
                 }
-                return re4[0];
+                return re4[(int)Slot.Hips];
             }
         }
 

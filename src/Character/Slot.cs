@@ -1,9 +1,8 @@
 namespace RE9Gameplay.Character
 {
     /// <summary>
-    /// Humanoid bone slots. The numbers are fixed: every bone map is a 22-long array indexed by
-    /// (int)Slot, and HandPoser indexes it directly (7, 8, 9 left and 11, 12, 13 right upper arm,
-    /// lower arm, hand). Count is the array length, not a slot.
+    /// Humanoid bone slots. Every bone map is a Count-long array indexed by (int)Slot. Count is
+    /// the array length, not a slot.
     /// </summary>
     internal enum Slot
     {
