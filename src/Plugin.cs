@@ -115,10 +115,10 @@ namespace RE9Gameplay
                     if (!e.IsHost) break;
                     {
                         // One timestamp is shared so the three host ticks see the same time.
-                        float playNow = Time.realtimeSinceStartup;
-                        Findables.Tick(playNow);
-                        Re9Kit.Tick(playNow);
-                        StarterSwap.Tick(playNow);
+                        float now = Time.realtimeSinceStartup;
+                        Findables.Tick(now);
+                        Re9Kit.Tick(now);
+                        StarterSwap.Tick(now);
                     }
                     break;
             }

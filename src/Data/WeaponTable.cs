@@ -86,7 +86,7 @@ namespace RE9Gameplay.Data
                 e.Height = MiniJson.GetInt(o, "height", e.Height);
                 // A missing or negative price leaves it to the registry's default price.
                 int price = MiniJson.GetInt(o, "price", -1);
-                e.Price = price >= 0 ? price : (int?)null;
+                e.Price = price >= 0 ? price : null;
                 e.Sell = MiniJson.GetInt(o, "sell", e.Sell);
                 e.Merchant = MiniJson.GetBool(o, "merchant", e.Merchant);
 
@@ -114,7 +114,7 @@ namespace RE9Gameplay.Data
                 e.GripEuler = Vec(MiniJson.GetFloats(grip, "euler"), Vector3.zero);
                 e.GripScale = MiniJson.GetFloat(grip, "scale", e.GripScale);
                 var muzzle = MiniJson.GetFloats(o, "muzzleOffset");
-                e.MuzzleOffset = muzzle != null && muzzle.Length == 3 ? Vec(muzzle, Vector3.zero) : (Vector3?)null;
+                e.MuzzleOffset = muzzle != null && muzzle.Length == 3 ? Vec(muzzle, Vector3.zero) : null;
                 list.Add(e);
             }
             return list;

@@ -38,8 +38,8 @@ namespace RE9Gameplay.Gameplay
 
             // Priority.Last runs this prefix after any other prefix on Request, so it sees the
             // text as those left it.
-            var early = new HarmonyMethod(typeof(Re5Compat), nameof(RequestPrefix)) { priority = Priority.Last };
-            harmony.Patch(request, prefix: early);
+            var lastPrefix = new HarmonyMethod(typeof(Re5Compat), nameof(RequestPrefix)) { priority = Priority.Last };
+            harmony.Patch(request, prefix: lastPrefix);
             harmony.Patch(hello, prefix: new HarmonyMethod(typeof(Re5Compat), nameof(HelloPrefix)));
             harmony.Patch(heard, prefix: new HarmonyMethod(typeof(Re5Compat), nameof(HeardPrefix)),
                                  postfix: new HarmonyMethod(typeof(Re5Compat), nameof(HeardPostfix)));

@@ -5,7 +5,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using RE9Character = RE9Gameplay.Character.FirstPersonBody;
+using RE9Gameplay.Character;
 
 namespace RE9Gameplay.Gameplay
 {
@@ -58,7 +58,7 @@ namespace RE9Gameplay.Gameplay
         /// <summary>
         /// Read on every call, so a config change or a suit swap takes effect on the next draw.
         /// </summary>
-        private static bool Active => Plugin.Cfg.Re9CaseLook.Value && RE9Character.WearingOurs();
+        private static bool Active => Plugin.Cfg.Re9CaseLook.Value && FirstPersonBody.WearingOurs();
 
         /// <summary>
         /// Returning false skips RE4's Draw while our look is on; otherwise Draw runs as usual.

@@ -22,7 +22,7 @@ namespace RE9Gameplay.Gameplay
         /// The kind field is escaped: "|" as %7C, ";" as %3B, "%" as %25, undone by Unescape.
         /// </summary>
         private const string RestKey = "re9gameplay.resting";       // 'kind|count|x|y|rotated|locked;' - given back, in that order
-        private const string SnapKey = "re9gameplay.snapperAt";     // FORMAT 'x|y|rotated' - where the Snapper lay
+        private const string SnapKey = "re9gameplay.snapperAt";     // 'x|y|rotated' - where the Snapper lay
 
         private const string LentKey = "re9gameplay.lent";           // the Snapper was lent out of the case
         /// <summary>
@@ -43,7 +43,7 @@ namespace RE9Gameplay.Gameplay
         private static float next;
 
         // Weapon names preferred when a new weapon has to be selected.
-        private static readonly string[] PutAside = { "Handgun", "M92F" };
+        private static readonly string[] PreferredPistols = { "Handgun", "M92F" };
 
         // Once a second: every player whose add-on data still holds a marker is restored.
         public static void Tick(float now)
@@ -204,11 +204,11 @@ namespace RE9Gameplay.Gameplay
                 for (int i = 0; i < specs.Length; i++)
                     if ((bool)loOwns.Invoke(state, new object[] { i }))
                     {
-                        // The first owned index is the fallback; a name in PutAside replaces it
+                        // The first owned index is the fallback; a name in PreferredPistols replaces it
                         // and ends the search. Owned 2 (a rifle) and 5 ("M92F") selects 5.
                         if (first < 0) first = i;
                         // prefer a pistol
-                        if (specName != null && Array.IndexOf(PutAside, specName.GetValue(specs.GetValue(i)) as string) >= 0)
+                        if (specName != null && Array.IndexOf(PreferredPistols, specName.GetValue(specs.GetValue(i)) as string) >= 0)
                         {
                             first = i;
                             break;

@@ -38,21 +38,21 @@ namespace RE9Gameplay.Gameplay
 
                 // our preview images beside the plugin, by item id
                 string root = Path.GetFullPath(Path.Combine(dir, "ui", "shop_previews"));
-                var pngByPath = new Dictionary<string, string>();
+                var pngById = new Dictionary<string, string>();
                 string pluginDir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
                 foreach (var w in WeaponRegistry.Registered)
                 {
                     string png = Path.GetFullPath(Path.Combine(pluginDir, w.Icon));
                     // Guns whose picture file is missing keep the Icon they have.
-                    if (File.Exists(png)) pngByPath[w.ItemId] = png;
+                    if (File.Exists(png)) pngById[w.ItemId] = png;
                 }
 
-                int fixedIc = 0;
+                int fixedIcons = 0;
                 foreach (var spec in specs)
                 {
                     if (spec is null) continue;
                     var wd = addon.GetValue(spec) as ResidentEvil.API.WeaponDefinition;
-                    if (wd is null || !pngByPath.TryGetValue(wd.Id, out string png)) continue;  // not one of ours
+                    if (wd is null || !pngById.TryGetValue(wd.Id, out string png)) continue;  // not one of ours
                     string key = Relative(root, png.Substring(0, png.Length - 4));
                     // Null means the two paths share no leading segment; ":" in the id becomes
                     // "_".
@@ -61,12 +61,12 @@ namespace RE9Gameplay.Gameplay
                     if (!string.Equals(icon.GetValue(spec) as string, key, StringComparison.Ordinal))
                         icon.SetValue(spec, key);
                     // Counted even when unchanged, so the count matches the guns we handle.
-                    fixedIc++;
+                    fixedIcons++;
                 }
                 // Logged only when the number changes, not every time the list is redone.
-                if (fixedIc > 0 && fixedIc != fixedCount)
-                    Plugin.Log.LogInfo($"Merchant pictures: {fixedIc} RE9 guns show their own pictures.");
-                fixedCount = fixedIc;
+                if (fixedIcons > 0 && fixedIcons != fixedCount)
+                    Plugin.Log.LogInfo($"Merchant pictures: {fixedIcons} RE9 guns show their own pictures.");
+                fixedCount = fixedIcons;
             }
             catch (Exception e)
             {
@@ -95,11 +95,11 @@ namespace RE9Gameplay.Gameplay
         {
             if (resolved) return !broken;
             resolved = true;
-            var specCl = AccessTools.TypeByName("RE4Company.WeaponSpec");
+            var specType = AccessTools.TypeByName("RE4Company.WeaponSpec");
             var game = AccessTools.TypeByName("RE4Company.Plugin");
-            all = specCl is null ? null : AccessTools.Field(specCl, "All");
-            icon = specCl is null ? null : AccessTools.Field(specCl, "Icon");
-            addon = specCl is null ? null : AccessTools.Field(specCl, "Addon");
+            all = specType is null ? null : AccessTools.Field(specType, "All");
+            icon = specType is null ? null : AccessTools.Field(specType, "Icon");
+            addon = specType is null ? null : AccessTools.Field(specType, "Addon");
             assetPath = game is null ? null : AccessTools.Field(game, "AssetPath");
             broken = all is null || icon is null || addon is null || assetPath is null;
             if (broken)

@@ -208,7 +208,7 @@ namespace RE9Gameplay.Gameplay
         ///    own place on the grid when it fits there.</summary>
         private static bool Swap(object state, bool toSnapper)
         {
-            string pistol = null;
+            string snapperKind = null;
             int snapperWeapon = -1, handgunWeapon = -1;
             var specs = specAll.GetValue(null) as Array;
             if (specs != null)
@@ -226,17 +226,17 @@ namespace RE9Gameplay.Gameplay
                 }
 
             // If more than one entry has this key, the last one wins.
-            foreach (var entry in RE9Gameplay.Weapons.WeaponRegistry.Registered)
+            foreach (var entry in WeaponRegistry.Registered)
                 if (entry.Key == "alligator_snapper")
-                    pistol = kindOf.Invoke(null, new object[] { entry.ItemId }) as string;
+                    snapperKind = kindOf.Invoke(null, new object[] { entry.ItemId }) as string;
 
             // Without both weapons and the card kind, nothing is changed and false is returned, so
             // the swap is tried again later.
-            if (snapperWeapon < 0 || handgunWeapon < 0 || string.IsNullOrEmpty(pistol))
+            if (snapperWeapon < 0 || handgunWeapon < 0 || string.IsNullOrEmpty(snapperKind))
                 return false;
 
-            string from = toSnapper ? HandgunKind : pistol;
-            string to = toSnapper ? pistol : HandgunKind;
+            string from = toSnapper ? HandgunKind : snapperKind;
+            string to = toSnapper ? snapperKind : HandgunKind;
             int fromWeapon = toSnapper ? handgunWeapon : snapperWeapon;
             int toWeapon = toSnapper ? snapperWeapon : handgunWeapon;
 
@@ -270,8 +270,8 @@ namespace RE9Gameplay.Gameplay
                 if ((ciKind.GetValue(item) as string) == to) { added = item; break; }
             if (added != null)
             {
-                int oldX = (int)ciX.GetValue(added), oldY = (int)ciY.GetValue(added);
-                bool oldRotated = (bool)ciRotated.GetValue(added);
+                int addedX = (int)ciX.GetValue(added), addedY = (int)ciY.GetValue(added);
+                bool addedRotated = (bool)ciRotated.GetValue(added);
                 // The card is out of the list while its old place is tested, and it goes back in
                 // at the end either way.
                 items.Remove(added);
@@ -281,9 +281,9 @@ namespace RE9Gameplay.Gameplay
                 // If the old place does not fit, the card keeps the place Add gave it.
                 if (!(bool)loCanPlace.Invoke(state, new object[] { added, x, y, rotated }))
                 {
-                    ciX.SetValue(added, oldX);
-                    ciY.SetValue(added, oldY);
-                    ciRotated.SetValue(added, oldRotated);
+                    ciX.SetValue(added, addedX);
+                    ciY.SetValue(added, addedY);
+                    ciRotated.SetValue(added, addedRotated);
                 }
                 items.Add(added);
             }

@@ -42,9 +42,9 @@ namespace RE9Gameplay.Weapons
         /// <summary>Null if the entry has no fired sound in its folder.</summary>
         public static Action<WeaponAudioContext> For(WeaponEntry entry, string pluginDir)
         {
-            string fire = System.IO.Path.Combine(pluginDir, entry.FireSound);
+            string fire = Path.Combine(pluginDir, entry.FireSound);
             if (!File.Exists(fire)) return null;
-            string reload = System.IO.Path.Combine(pluginDir, entry.ReloadSound);
+            string reload = Path.Combine(pluginDir, entry.ReloadSound);
             var audio = new WeaponAudio(entry.Key, fire, File.Exists(reload) ? reload : null);
             return audio.Play;
         }

@@ -32,7 +32,7 @@ namespace RE9Gameplay.Weapons
 
         public static WeaponModel TryOpen(WeaponEntry entry, string pluginDir, string dataFile)
         {
-            string path = System.IO.Path.Combine(pluginDir, entry.Model);
+            string path = Path.Combine(pluginDir, entry.Model);
             if (!File.Exists(path))
             {
                 Plugin.Log.LogInfo(entry.Key + ": no model at " + entry.Model +
@@ -137,8 +137,8 @@ namespace RE9Gameplay.Weapons
         {
             var parent = transform.parent;
             // A parent whose name starts with "Add-on weapon" keeps the scale unchanged.
-            bool placedInWorld = parent != null && parent.name.StartsWith("Add-on weapon", StringComparison.Ordinal);
-            if (!placedInWorld) transform.localScale = transform.localScale * UnitsPerMetre;
+            bool equipped = parent != null && parent.name.StartsWith("Add-on weapon", StringComparison.Ordinal);
+            if (!equipped) transform.localScale = transform.localScale * UnitsPerMetre;
             // Removing itself after the first Start means the scaling is never applied twice to
             // the same object.
             Destroy(this);

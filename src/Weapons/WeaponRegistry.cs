@@ -50,14 +50,14 @@ namespace RE9Gameplay.Weapons
             // missing price falls back to DefaultPrice, and any other entry gets a null price.
             int? price = e.Merchant || Plugin.Cfg.SellFindables.Value
                 ? e.Price ?? DefaultPrice(e)
-                : (int?)null;
-            string icon = System.IO.Path.Combine(pluginDir, e.Icon);
+                : null;
+            string icon = Path.Combine(pluginDir, e.Icon);
             var item = new ItemDefinition(e.ItemId, e.Name, e.Width, e.Height, 1, e.Description,
-                                          System.IO.File.Exists(icon) ? icon : null,
+                                          File.Exists(icon) ? icon : null,
                                           price, Math.Max(0, e.Sell));
 
             var model = WeaponModel.TryOpen(e, pluginDir, dataFile);
-            Func<object> factory = model != null ? (Func<object>)model.Create : null;
+            Func<object> factory = model != null ? model.Create : null;
 
             return new WeaponDefinition(
                 item, e.Template, e.Capacity, e.Damage, e.Interval, e.Reload, e.AmmoId,
