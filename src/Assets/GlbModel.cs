@@ -335,10 +335,10 @@ namespace RE9Gameplay.Assets
                     if (bones[j] == null) bones[j] = model;
                 }
                 string label = (built.Name + " " + nodeNames[i]).ToLowerInvariant();
-                bool headPlate = isHeadMesh != null && headParent != null && isHeadMesh(label);
+                bool onHead = isHeadMesh != null && headParent != null && isHeadMesh(label);
                 var mount = new GameObject("skin_" + built.Name);
-                mount.transform.SetParent(headPlate ? headParent : model, false);
-                if (headPlate)
+                mount.transform.SetParent(onHead ? headParent : model, false);
+                if (onHead)
                 {
                     // full world pose, not just position
                     mount.transform.position = model.position;
@@ -863,9 +863,9 @@ namespace RE9Gameplay.Assets
             var ao = aoImage >= 0 && aoImage != mrImage ? DecodeImage(aoImage, true) : null;
             // The mask takes the metallic-roughness image's size, or else the occlusion image's
             // size.
-            var aoSrc = mr ?? ao;   // sets the mask's size
-            if (aoSrc == null) { textureCache[key] = null; return null; }
-            int w = aoSrc.width, h = aoSrc.height;
+            var sizeSource = mr ?? ao;   // sets the mask's size
+            if (sizeSource == null) { textureCache[key] = null; return null; }
+            int w = sizeSource.width, h = sizeSource.height;
             var mrPixels = mr != null ? mr.GetPixels32() : null;          // metallic B, roughness G
             // An occlusion map of a different size is ignored, so occlusion stays at 255.
             var aoPixels = ao != null && ao.width == w && ao.height == h ? ao.GetPixels32() : null;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using ResidentEvil.API;
 using UnityEngine;
@@ -39,17 +40,17 @@ namespace RE9Gameplay.Character
         private Vector3 natStand;
         private float aimW, swingW;
         private string action = "";
-        private readonly System.Collections.Generic.HashSet<Renderer> hiddenKnife = new System.Collections.Generic.HashSet<Renderer>();
+        private readonly HashSet<Renderer> hiddenKnife = new HashSet<Renderer>();
 
         // RE4 skeleton mode: the model takes RE4 authored rotations as a per-frame delta from
         // its own rest, in the model's space (corr = model rest relative to RE4's model).
         private readonly Quaternion[] re4Rest = new Quaternion[(int)Slot.Count];
         private Transform re4Root, modelNode;
-        private readonly System.Collections.Generic.List<Follower> followers = new System.Collections.Generic.List<Follower>();
+        private readonly List<Follower> followers = new List<Follower>();
         private Transform[] re4;
-        private readonly System.Collections.Generic.HashSet<Transform> builtWith = new System.Collections.Generic.HashSet<Transform>();
-        private readonly System.Collections.Generic.Dictionary<Renderer, int> re4HandRenderers = new System.Collections.Generic.Dictionary<Renderer, int>();
-        private readonly System.Collections.Generic.HashSet<Renderer> re4Hidden = new System.Collections.Generic.HashSet<Renderer>();
+        private readonly HashSet<Transform> builtWith = new HashSet<Transform>();
+        private readonly Dictionary<Renderer, int> re4HandRenderers = new Dictionary<Renderer, int>();
+        private readonly HashSet<Renderer> re4Hidden = new HashSet<Renderer>();
         private Vector3 re4HipRest;
         private bool re4Mode, started, onRack, rebound, re4Hands;
         private float nextHideScan;
@@ -80,7 +81,7 @@ namespace RE9Gameplay.Character
             return Quaternion.LookRotation(f, u);
         }
 
-        public void UseRe4(UnityEngine.Transform re4Model, UnityEngine.Transform[] re4Bones, UnityEngine.Transform model)
+        public void UseRe4(Transform re4Model, Transform[] re4Bones, Transform model)
         {
             re4Root = re4Model;
             // Root children present at this point are recorded. Only children added later count as
@@ -105,14 +106,14 @@ namespace RE9Gameplay.Character
             {
                 corr[s] = Quaternion.identity;
                 if (re4[s] == null || leo[s] == null) continue;
-                Slot? e = HumanBones.ChildOf((Slot)s, re4), j = HumanBones.ChildOf((Slot)s, leo);
+                Slot? re4Child = HumanBones.ChildOf((Slot)s, re4), leoChild = HumanBones.ChildOf((Slot)s, leo);
                 // corr is only set when both skeletons give the same child slot, so the two
                 // directions compared span the same limb. It turns the model's rest bone direction
                 // onto RE4's.
-                if (e == null || j == null || e != j) continue;
-                Vector3 er = re4Pos[(int)e] - re4Pos[s], ld = leoPos[(int)j] - leoPos[s];
-                if (er.sqrMagnitude > 1e-10f && ld.sqrMagnitude > 1e-10f)
-                    corr[s] = Quaternion.FromToRotation(ld, er);
+                if (re4Child == null || leoChild == null || re4Child != leoChild) continue;
+                Vector3 re4Dir = re4Pos[(int)re4Child] - re4Pos[s], leoDir = leoPos[(int)leoChild] - leoPos[s];
+                if (re4Dir.sqrMagnitude > 1e-10f && leoDir.sqrMagnitude > 1e-10f)
+                    corr[s] = Quaternion.FromToRotation(leoDir, re4Dir);
             }
             re4HipRest = re4Pos[(int)Slot.Hips];
             float h0 = re4HipRest.y, l0 = leoPos[(int)Slot.Hips].y;
@@ -353,7 +354,7 @@ namespace RE9Gameplay.Character
             }
         }
 
-        private System.Nullable<Color> handTint;
+        private Color? handTint;
         private bool handsLogged;
         private Renderer[] headRenderers;
         private Transform knife; private float nextKnifeSearch;
@@ -410,11 +411,11 @@ namespace RE9Gameplay.Character
                 if (bone != null && bone.IsChildOf(root) && !IsOurs(bone) && !InHeldObject(bone)) return true;
             return false;
         }
-        private static readonly System.Collections.Generic.Dictionary<Mesh, int[]> weightedCache =
-            new System.Collections.Generic.Dictionary<Mesh, int[]>();
+        private static readonly Dictionary<Mesh, int[]> weightedCache =
+            new Dictionary<Mesh, int[]>();
 
         // Bones a skinned mesh actually weights (a non-readable mesh is assumed to use them all).
-        private static System.Collections.Generic.List<Transform> WeightedBones(SkinnedMeshRenderer smr)
+        private static List<Transform> WeightedBones(SkinnedMeshRenderer smr)
         {
             Mesh mesh = smr.sharedMesh; Transform[] bones = smr.bones;
             // The cache is keyed by mesh and holds bone indices, so renderers sharing a mesh with
@@ -422,7 +423,7 @@ namespace RE9Gameplay.Character
             // ignored.
             if (!weightedCache.TryGetValue(mesh, out int[] used))
             {
-                var set = new System.Collections.Generic.HashSet<int>();
+                var set = new HashSet<int>();
                 if (mesh.isReadable)
                 {
                     foreach (BoneWeight bw in mesh.boneWeights)
@@ -437,7 +438,7 @@ namespace RE9Gameplay.Character
                 used = new int[set.Count]; set.CopyTo(used);
                 weightedCache[mesh] = used;
             }
-            var list = new System.Collections.Generic.List<Transform>();
+            var list = new List<Transform>();
             // Indices outside this renderer's bone array, or pointing at null, are skipped.
             foreach (int bi in used) if (bi >= 0 && bi < bones.Length && bones[bi] != null) list.Add(bones[bi]);
             return list;
@@ -446,7 +447,7 @@ namespace RE9Gameplay.Character
         // One-time log of every RE4 renderer and the bones it is weighted to.
         private void LogRe4Renderers()
         {
-            var sb = new System.Text.StringBuilder("RE9 suit " + skin.Key + ": RE4 renderers: ");
+            var sb = new StringBuilder("RE9 suit " + skin.Key + ": RE4 renderers: ");
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
             {
                 if (r == null || IsOurs(r.transform)) continue;
@@ -534,7 +535,7 @@ namespace RE9Gameplay.Character
         }
 
         // "r, g, b" in 0..1; null when empty or malformed.
-        private static System.Nullable<Color> ParseTint(string text)
+        private static Color? ParseTint(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return null;
             string[] parts = text.Split(',');
@@ -647,7 +648,7 @@ namespace RE9Gameplay.Character
                 HideRe4Meshes();
                 modelNode.gameObject.SetActive(true);
                 headProxy.gameObject.SetActive(true);
-                started = true; startTime = UnityEngine.Time.time;
+                started = true; startTime = Time.time;
             }
             // The rack pose bends freshly resolved bones once. On a rebound model, Re4Frame
             // applies the followers on the rack instead.
@@ -667,7 +668,7 @@ namespace RE9Gameplay.Character
 
             // push each elbow away from the body's centre-line
             Transform hips = rb[(int)Slot.Hips];
-            Vector3 bodyUp = hips != null ? hips.position : root.position;
+            Vector3 bodyCentre = hips != null ? hips.position : root.position;
             (Transform a, Transform b, Transform hand)[] sides =
                 { (rb[(int)Slot.LUpperArm], rb[(int)Slot.LLowerArm], rb[(int)Slot.LHand]), (rb[(int)Slot.RUpperArm], rb[(int)Slot.RLowerArm], rb[(int)Slot.RHand]) };
             foreach (var s in sides)
@@ -675,7 +676,7 @@ namespace RE9Gameplay.Character
                 if (s.a == null || s.b == null || s.hand == null) continue;
                 // Level direction from the hips out to the shoulder. An arm on the centre-line
                 // gets zero and hangs straight down.
-                Vector3 dir = Vector3.ProjectOnPlane(s.a.position - bodyUp, up);
+                Vector3 dir = Vector3.ProjectOnPlane(s.a.position - bodyCentre, up);
                 dir = dir.sqrMagnitude > 0.00000001f ? dir.normalized : Vector3.zero;
                 // Tilts the upper arm about 17° (atan 0.3) out from straight down.
                 Vector3 want = (-up + dir * 0.3f).normalized;      // upper arm angles out and down slightly
@@ -711,10 +712,10 @@ namespace RE9Gameplay.Character
                 // Native bind poses are placed with the body renderer's current world matrix.
                 // Every model renderer is placed with modelTop's matrix, whatever its own
                 // transform.
-                var natRest = RestMatrices(new[] { bodySmr }, t => bodySmr.transform.localToWorldMatrix);
+                var natBinds = RestMatrices(new[] { bodySmr }, t => bodySmr.transform.localToWorldMatrix);
                 Matrix4x4 natInv = player.transform.worldToLocalMatrix;
                 Matrix4x4 topWorld = modelTop.localToWorldMatrix;
-                var leoRest = RestMatrices(root.GetComponentsInChildren<SkinnedMeshRenderer>(true), t => topWorld);
+                var leoBinds = RestMatrices(root.GetComponentsInChildren<SkinnedMeshRenderer>(true), t => topWorld);
                 Matrix4x4 rootInv = root.worldToLocalMatrix;
                 // Native rests are stored relative to the player and model rests relative to the
                 // root, the same spaces Retarget uses.
@@ -722,15 +723,14 @@ namespace RE9Gameplay.Character
                 {
                     if (nat[s] != null)
                     {
-                        // The local natRest dictionary shadows the field, hence this.
-                        Matrix4x4 m = natInv * Rest(nat[s], natRest);
-                        this.natRest[s] = Rot(m);
+                        Matrix4x4 m = natInv * Rest(nat[s], natBinds);
+                        natRest[s] = Rot(m);
                         natPos[s] = m.GetColumn(3);
                     }
                     if (leo[s] != null)
                     {
-                        Matrix4x4 m = rootInv * Rest(leo[s], leoRest);
-                        this.leoRest[s] = Rot(m);
+                        Matrix4x4 m = rootInv * Rest(leo[s], leoBinds);
+                        leoRest[s] = Rot(m);
                         leoPos[s] = m.GetColumn(3);
                     }
                 }
@@ -759,9 +759,9 @@ namespace RE9Gameplay.Character
         }
 
         // Rest pose (world space) of each skinned model's bones, from its bind poses.
-        private static System.Collections.Generic.Dictionary<Transform, Matrix4x4> RestMatrices(SkinnedMeshRenderer[] smrs, Func<Transform, Matrix4x4> space)
+        private static Dictionary<Transform, Matrix4x4> RestMatrices(SkinnedMeshRenderer[] smrs, Func<Transform, Matrix4x4> space)
         {
-            var dict = new System.Collections.Generic.Dictionary<Transform, Matrix4x4>();
+            var dict = new Dictionary<Transform, Matrix4x4>();
             foreach (SkinnedMeshRenderer smr in smrs)
             {
                 if (smr == null || smr.sharedMesh == null) continue;
@@ -774,7 +774,7 @@ namespace RE9Gameplay.Character
             return dict;
         }
 
-        private static Matrix4x4 Rest(Transform t, System.Collections.Generic.Dictionary<Transform, Matrix4x4> d)
+        private static Matrix4x4 Rest(Transform t, Dictionary<Transform, Matrix4x4> d)
         {
             if (d.TryGetValue(t, out Matrix4x4 v)) return v;
             // A bone without a bind pose composes its parent's rest with its own local transform;
@@ -810,13 +810,13 @@ namespace RE9Gameplay.Character
                 l.rotation = rootRot * (w * corr[s] * leoRest[s]);
             }
 
-            Transform hips = nat[(int)Slot.Hips], tip = leo[(int)Slot.Hips];
+            Transform natHips = nat[(int)Slot.Hips], leoHips = leo[(int)Slot.Hips];
             // Only the vertical hip offset is copied on the native path.
-            float raw = (player.transform.InverseTransformPoint(hips.position).y - natStand.y) * hipRatio;
+            float raw = (player.transform.InverseTransformPoint(natHips.position).y - natStand.y) * hipRatio;
             // Limited to 60% of the model's hip height downward and 20% upward. Example: hips at
             // 1.0, a ratio of 0.9 and a 0.8 drop give -0.72, held at -0.6.
             float dy = Mathf.Clamp(raw, -leoPos[(int)Slot.Hips].y * 0.6f, leoPos[(int)Slot.Hips].y * 0.2f);
-            tip.position = root.TransformPoint(leoPos[(int)Slot.Hips] + (Vector3.up * dy));
+            leoHips.position = root.TransformPoint(leoPos[(int)Slot.Hips] + (Vector3.up * dy));
         }
 
         // ------------------------------------------------------------------- arms
@@ -847,14 +847,14 @@ namespace RE9Gameplay.Character
             Transform chest = leo[(int)Slot.UpperChest] ?? leo[(int)Slot.Chest] ?? leo[(int)Slot.Spine];
             if (chest != null)
             {
-                Vector3 flat1 = Vector3.ProjectOnPlane(dir, up);
+                Vector3 flat = Vector3.ProjectOnPlane(dir, up);
                 // Skipped when aiming straight up or down, where the level direction vanishes.
-                if (flat1.sqrMagnitude > 0.0001f)
+                if (flat.sqrMagnitude > 0.0001f)
                 {
                     // Aiming up gives a negative angle about right, which turns the chest up. It
                     // is limited to ±70° before ChestPitchShare and the weight scale it; 40° up at
                     // a share of 0.5 turns the chest 20°.
-                    float pitch = Mathf.Clamp(Vector3.SignedAngle(flat1, dir, right), -70f, 70f);
+                    float pitch = Mathf.Clamp(Vector3.SignedAngle(flat, dir, right), -70f, 70f);
                     chest.rotation = Quaternion.AngleAxis(pitch * skin.Aim.ChestPitchShare * w, right) * chest.rotation;
                 }
             }
@@ -935,8 +935,7 @@ namespace RE9Gameplay.Character
             if (t < 0.3f) off = Vector3.Lerp(reach, apex, Smooth(t / 0.3f));
             else if (t < 0.55f) off = Vector3.Lerp(apex, strike, Smooth((t - 0.3f) / 0.25f));
             else off = Vector3.Lerp(strike, reach, Smooth((t - 0.55f) / 0.45f));
-            Vector3 offVec = (right * off.x + up * off.y + fwd * off.z) * armLen;
-            Vector3 target = sh.position + offVec;
+            Vector3 target = sh.position + (right * off.x + up * off.y + fwd * off.z) * armLen;
             Vector3 hint = sh.position + right * (0.35f * armLen) - up * (0.15f * armLen);
             TwoBone(sh, el, h, Vector3.Lerp(h.position, target, w), hint);
 
@@ -1186,8 +1185,7 @@ namespace RE9Gameplay.Character
 
             // Measured again because the elbow turn above moved the hand.
             A = hand.position - a;
-            Vector3 fromH = A;
-            shoulder.rotation = Quaternion.FromToRotation(fromH, TA) * shoulder.rotation;
+            shoulder.rotation = Quaternion.FromToRotation(A, TA) * shoulder.rotation;
 
             A = hand.position - a;
             float AA = A.sqrMagnitude;
@@ -1195,11 +1193,11 @@ namespace RE9Gameplay.Character
             {
                 Vector3 eb = elbow.position - a, eT = hint - a;
                 Vector3 ebP = eb - A * (Vector3.Dot(eb, A) / AA); Vector3 eTP = eT - A * (Vector3.Dot(eT, A) / AA);
-                float lenErr = lenB + lenF;
+                float reach = lenB + lenF;
                 // The pole twist is skipped when the elbow lies almost on the shoulder-to-hand
                 // line, where its direction is unstable. The limit is a squared distance under
                 // 0.001 of the squared reach; for a 0.58 arm that is about 0.018 away.
-                if (ebP.sqrMagnitude > lenErr * lenErr * 0.001f && eTP.sqrMagnitude > 1e-8f)
+                if (ebP.sqrMagnitude > reach * reach * 0.001f && eTP.sqrMagnitude > 1e-8f)
                     shoulder.rotation = Quaternion.FromToRotation(ebP, eTP) * shoulder.rotation;
             }
         }

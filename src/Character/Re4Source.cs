@@ -149,7 +149,7 @@ namespace RE9Gameplay.Character
             // At most 8 bones are collected, nearest the end joint first. Transforms not named
             // bone_ are walked through but not added.
             for (var parent = hand.parent; parent != null && !stop.Contains(parent) && chain.Count < 8; parent = parent.parent)
-                if (parent.name.StartsWith("bone_", System.StringComparison.Ordinal))
+                if (parent.name.StartsWith("bone_", StringComparison.Ordinal))
                     chain.Add(parent);
             report.Append(label).Append(": ");
             foreach (var node in chain)

@@ -194,14 +194,14 @@ namespace RE9Gameplay.Character
                     foreach (var transform in leo[(int)slot].GetComponentsInChildren<Transform>(true))
                         keep.Add(transform);
             // The RE4 rig's ids are read under the topmost ancestor of its hips below the root.
-            var chain = re4[(int)Slot.Hips];
+            var re4Top = re4[(int)Slot.Hips];
             // Stops at the child of root, or at the top of the hierarchy when root is not an
             // ancestor. For duplicate ids, the first transform found wins.
-            while (chain.parent != null && chain.parent != root)
-                chain = chain.parent;
+            while (re4Top.parent != null && re4Top.parent != root)
+                re4Top = re4Top.parent;
             var re4Ids = new Dictionary<Transform, int>();
             var seenIds = new HashSet<int>();
-            foreach (var transform in chain.GetComponentsInChildren<Transform>(true))
+            foreach (var transform in re4Top.GetComponentsInChildren<Transform>(true))
             {
                 if (!transform.name.StartsWith("bone_", StringComparison.Ordinal) ||
                     !int.TryParse(transform.name.Substring(5), out var id) || !seenIds.Add(id))
@@ -338,7 +338,7 @@ namespace RE9Gameplay.Character
                 shownChain[i].SetActive(false);
             // Each source bone is remapped to its target bone; bind poses are taken from the
             // targets as they stand now, against the baked vertices.
-            var mineBones = new List<Transform>();
+            var targets = new List<Transform>();
             var index = new Dictionary<Transform, int>();
             var remap = new int[leoBones.Length];
             for (var i = 0; i < leoBones.Length; i++)
@@ -355,15 +355,15 @@ namespace RE9Gameplay.Character
                 int at;
                 if (!index.TryGetValue(target, out at))
                 {
-                    at = mineBones.Count;
-                    mineBones.Add(target);
+                    at = targets.Count;
+                    targets.Add(target);
                     index[target] = at;
                 }
                 remap[i] = at;
             }
-            if (mineBones.Count == 0)
+            if (targets.Count == 0)
                 return null;
-            var weights1 = new BoneWeight[weights.Length];
+            var remapped = new BoneWeight[weights.Length];
             // Weights of source bones that land on the same target are summed.
             var acc = new Dictionary<int, float>(4);
             for (var i = 0; i < weights.Length; i++)
@@ -376,12 +376,12 @@ namespace RE9Gameplay.Character
                 Add(acc, remap, w.boneIndex3, w.weight3);
                 // For example, 0.5 and 0.3 on two bones mapped to X, plus 0.2 on Y, give X 0.8 and
                 // Y 0.2. If Y's bone had no target, X alone would end up at 1.0.
-                weights1[i] = Pack(acc);
+                remapped[i] = Pack(acc);
             }
             var space = smr.transform.localToWorldMatrix;
-            var poses = new Matrix4x4[mineBones.Count];
+            var poses = new Matrix4x4[targets.Count];
             for (var i = 0; i < poses.Length; i++)
-                poses[i] = mineBones[i].worldToLocalMatrix * space;
+                poses[i] = targets[i].worldToLocalMatrix * space;
             // indexFormat is assigned before the vertices, so meshes over 65535 vertices keep
             // 32-bit indices.
             var mesh = new Mesh
@@ -404,7 +404,7 @@ namespace RE9Gameplay.Character
             mesh.subMeshCount = src.subMeshCount;
             for (var i = 0; i < src.subMeshCount; i++)
                 mesh.SetTriangles(src.GetTriangles(i), i, false);
-            mesh.boneWeights = weights1;
+            mesh.boneWeights = remapped;
             mesh.bindposes = poses;
             mesh.RecalculateBounds();
             // The baked mesh serves only as a vertex source.
@@ -412,9 +412,9 @@ namespace RE9Gameplay.Character
 
             // Keys are stored instead of transforms so a cached mesh can bind to another
             // instance's rig.
-            var keys = new string[mineBones.Count];
+            var keys = new string[targets.Count];
             for (var i = 0; i < keys.Length; i++)
-                keys[i] = re4Ids.TryGetValue(mineBones[i], out var id) ? "re4:" + id : "leo:" + mineBones[i].name;
+                keys[i] = re4Ids.TryGetValue(targets[i], out var id) ? "re4:" + id : "leo:" + targets[i].name;
             return new Built { Mesh = mesh, BoneKeys = keys };
         }
 
